@@ -97,6 +97,16 @@ namespace ObmeRa
          });
       } // ConnectAsync(byte address, Parity parity, int TimeoutSecs, int baudRate, int retries, string connectionType, string commPort, string ipAddr, int ipPort)
 
+      /// <summary>
+      /// Probes the device at the given slave ID, since address 0 is broadcast and never answers.
+      /// </summary>
+      public Task<string> ConnectAsync(byte address, Parity parity, int TimeoutSecs, int baudRate, int retries, string connectionType, string commPort, string ipAddr, int ipPort,
+                                       int slaveID, bool singleWire, string configStr, object userData)
+      {
+         _commsInterface.SingleWire = singleWire;
+         return ConnectAsync((byte)slaveID, parity, TimeoutSecs, baudRate, retries, connectionType, commPort, ipAddr, ipPort);
+      } // ConnectAsync(byte address, Parity parity, int TimeoutSecs, int baudRate, int retries, string connectionType, string commPort, string ipAddr, int ipPort, int slaveID, bool singleWire, string configStr, object userData)
+
       public string DeviceName()
       {
          return _devName;
