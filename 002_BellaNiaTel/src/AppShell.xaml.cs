@@ -1,5 +1,3 @@
-using CommunityToolkit.Maui.Alerts;
-
 namespace BellaNiaTel;
 
 // This class is a SHELL, that means, it is what surrounds this app's UX.

@@ -80,10 +80,9 @@ namespace BellaNiaTel
             this.bootLoadVM = bVM;
             _sleepTimeAfterReset = 0;
             // The bootloader list is read from a Bootload folder beside the executing assembly;
-            // the path is built with backslashes, so it assumes a Windows layout.
+            // the path is built from the assembly's folder.
             string assemblyLoc = Assembly.GetExecutingAssembly().Location;
-            var index = assemblyLoc.LastIndexOf('\\');
-            string bootloadFolder = assemblyLoc.Substring(0,index) + "\\Bootload\\BootLoaders.xml";
+            string bootloadFolder = Path.Combine(Path.GetDirectoryName(assemblyLoc), "Bootload", "BootLoaders.xml");
             _bootLoaderFile = new XMLToBootLoaders(bootloadFolder);
             //Set the current boot to the first in the list
             CurrentBootloader = _bootLoaderFile.BootLoaders[0];

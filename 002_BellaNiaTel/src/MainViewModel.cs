@@ -920,12 +920,12 @@ namespace BellaNiaTel
                         var moddSerializer = new LxSerializer<ModdElm>();
                         var moddReaderSettings = new LxReaderSettings();
                         moddReaderSettings.ErrorHandler = XmlReader_ErrorHandler;
-                        var i = _asmPath.LastIndexOf('\\');
+                        var asmDir = Path.GetDirectoryName(_asmPath);
                         // Each line of moddlookup.txt is a device ID, a comma and a quoted file
                         // name, e.g. 12345,"sensor.xml". A repeated ID makes Dictionary.Add throw,
-                        // and the catch below reports it. Paths are built by cutting the assembly
-                        // location at its last backslash, so a Windows-style path is assumed.
-                        var lines = File.ReadAllLines(_asmPath.Substring(0, i) + "\\XMLs\\moddlookup.txt");
+                        // and the catch below reports it. Paths are relative to the assembly's
+                        // folder.
+                        var lines = File.ReadAllLines(Path.Combine(asmDir, "XMLs", "moddlookup.txt"));
                         var lookupList = new Dictionary<int, string>();
                         foreach (var line in lines)
                         {
@@ -937,8 +937,7 @@ namespace BellaNiaTel
                         // An ID missing from the lookup gets an alert and leaves retval at "fail".
                         if ((lookupList.Keys.Count > 0) && lookupList.Keys.Contains(devID))
                         {
-                            var fileLoc = "\\XMLs\\" + lookupList[devID];
-                            var combinedPath = System.IO.Path.Join(_asmPath.Substring(0, i), fileLoc);
+                            var combinedPath = Path.Combine(asmDir, "XMLs", lookupList[devID]);
                             moddElm = moddSerializer.Deserialize(combinedPath, moddReaderSettings);
                             if (moddElm.Icon != null)
                             {
@@ -2279,8 +2278,7 @@ namespace BellaNiaTel
         {
             try
             {
-                var i = _asmPath.LastIndexOf('\\');
-                string filePath = _asmPath.Substring(0, i) + @"\EULA.pdf";
+                string filePath = Path.Combine(Path.GetDirectoryName(_asmPath), "EULA.pdf");
                 await Launcher.Default.OpenAsync(new OpenFileRequest
                 {
                     Title = "License File",
@@ -2298,8 +2296,7 @@ namespace BellaNiaTel
         {
             try
             {
-                var i = _asmPath.LastIndexOf('\\');
-                var path = _asmPath.Substring(0, i) + @"\helpfile.pdf";
+                var path = Path.Combine(Path.GetDirectoryName(_asmPath), "helpfile.pdf");
                 Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
 
             }
@@ -2848,7 +2845,7 @@ namespace BellaNiaTel
                 {
                     foreach (var curItem in RWPageModbusList)
                     {
-                        modData.Add(Utils.ReadModbus(_commsIfc, CommPort, BaudRate, Utils.StrToParity(ParitySelection), curItem.ModbusAddr, (byte)(curItem.NumRegs), SlaveIDVal, SingleWireChecked));
+                        modData.Add(Utils.ReadModbus(_commsIfc, CommPort, BaudRate, Utils.StrToParity(ParitySelection), curItem.ModbusAddr - 40001, (byte)(curItem.NumRegs), SlaveIDVal, SingleWireChecked));
                     }
                 });
                 var tmpList = new List<ModbusRegItem>();
@@ -2920,7 +2917,7 @@ namespace BellaNiaTel
                         //Write here so we can do an RW page w/ an indicator too.
                         await Task.Run(() =>
                         {
-                            Utils.WriteModbus(_commsIfc, CommPort, BaudRate, Utils.StrToParity(ParitySelection), curItem.ModbusAddr, (byte)(curItem.NumRegs), SlaveIDVal, dataToWrite, SingleWireChecked);
+                            Utils.WriteModbus(_commsIfc, CommPort, BaudRate, Utils.StrToParity(ParitySelection), curItem.ModbusAddr - 40001, (byte)(curItem.NumRegs), SlaveIDVal, dataToWrite, SingleWireChecked);
                             var outStr = $"Just Wrote {curItem.RegID} at modbus addr: {curItem.ModbusAddr}";
                         });
                         // Each item is written on its own, so the buffer starts empty for the next
@@ -3848,7 +3845,7 @@ namespace BellaNiaTel
             bool ret = false;
             try
             {
-               var url="https://updates.example/cs/idcplg?IdcService=GET_FILE&dDocName=b_4206832&RevisionSelectionMethod=Latest&Rendition=web";
+               var url=Preferences.Default.Get("UpdateFeedUrl", "https://updates.example/cs/idcplg?IdcService=GET_FILE&dDocName=b_4206832&RevisionSelectionMethod=Latest&Rendition=web");
                 using (var client = new HttpClient())
                 {
                     // Some hosting services (including GitHub) require the UserAgent header...
@@ -3968,8 +3965,7 @@ namespace BellaNiaTel
             var snapConfigReaderSettings = new LxReaderSettings();
             // Tell the De-serializer what method will be used in the event of an XML error
             snapConfigReaderSettings.ErrorHandler = XmlReader_ErrorHandler;
-            var i = _asmPath.LastIndexOf('\\');
-            var combinedPath = _asmPath.Substring(0, i) + "\\TemplateConfigFile.xml";
+            var combinedPath = Path.Combine(Path.GetDirectoryName(_asmPath), "TemplateConfigFile.xml");
             snapConfigSerializer.Deserialize(combinedPath,snapConfigReaderSettings);
         }
 

@@ -1,0 +1,9 @@
+namespace BellaNiaTel;
+
+public partial class BootloadPg : ContentPage
+{
+    public BootloadPg()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,9 @@
+namespace BellaNiaTel;
+
+public partial class ConfigPage : ContentPage
+{
+    public ConfigPage()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,9 @@
+namespace BellaNiaTel;
+
+public partial class ConnectDlg : ContentPage
+{
+    public ConnectDlg()
+    {
+        InitializeComponent();
+    }
+}

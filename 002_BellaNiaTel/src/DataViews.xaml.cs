@@ -1,0 +1,9 @@
+namespace BellaNiaTel;
+
+public partial class DataViews : ContentPage
+{
+    public DataViews()
+    {
+        InitializeComponent();
+    }
+}

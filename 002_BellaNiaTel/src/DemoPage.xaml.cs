@@ -1,0 +1,9 @@
+namespace BellaNiaTel;
+
+public partial class DemoPage : ContentPage
+{
+    public DemoPage()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,9 @@
+namespace BellaNiaTel;
+
+public partial class MainPage : ContentPage
+{
+    public MainPage()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,9 @@
+namespace BellaNiaTel;
+
+public partial class ModbusRegsPage : ContentPage
+{
+    public ModbusRegsPage()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,9 @@
+namespace BellaNiaTel;
+
+public partial class ReadWriteDemoPg : ContentPage
+{
+    public ReadWriteDemoPg()
+    {
+        InitializeComponent();
+    }
+}

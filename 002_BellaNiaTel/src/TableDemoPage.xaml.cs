@@ -1,0 +1,9 @@
+namespace BellaNiaTel;
+
+public partial class TableDemoPage : ContentPage
+{
+    public TableDemoPage()
+    {
+        InitializeComponent();
+    }
+}

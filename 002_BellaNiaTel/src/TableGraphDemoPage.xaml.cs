@@ -1,0 +1,9 @@
+namespace BellaNiaTel;
+
+public partial class TableGraphDemoPage : ContentPage
+{
+    public TableGraphDemoPage()
+    {
+        InitializeComponent();
+    }
+}

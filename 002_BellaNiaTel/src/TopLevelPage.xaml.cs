@@ -1,0 +1,9 @@
+namespace BellaNiaTel;
+
+public partial class TopLevelPage : ContentPage
+{
+    public TopLevelPage()
+    {
+        InitializeComponent();
+    }
+}

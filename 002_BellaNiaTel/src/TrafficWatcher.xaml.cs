@@ -1,0 +1,9 @@
+namespace BellaNiaTel;
+
+public partial class TrafficWatcher : ContentPage
+{
+    public TrafficWatcher()
+    {
+        InitializeComponent();
+    }
+}
