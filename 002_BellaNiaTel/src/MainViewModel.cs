@@ -305,8 +305,12 @@ namespace BellaNiaTel
             get => _paritySel;
             set
             {
-                _paritySel = value;
-                OnPropertyChanged("ParitySelection");
+                // Null is ignored, as for CommPort and BaudRate: a picker that leaves the page sends null.
+                if (value != null)
+                {
+                    _paritySel = value;
+                    OnPropertyChanged("ParitySelection");
+                }
             }
         }
 
