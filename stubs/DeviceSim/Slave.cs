@@ -1,4 +1,5 @@
-// Stand-in for the BellaNia device itself: a Modbus slave (RTU and ASCII) on a serial port, registers from a map file.
+// Stand-in for the BellaNia device itself: a Modbus slave (RTU and ASCII) on a serial port, registers from a map file,
+// with a bootloader (ExtendedBannerBus frames) holding firmware and EEPROM images when the map has boot lines.
 // Usable in-process: var s = new Slave(mapPath, options); s.Start(portPath); ... s.Stop();
 using System.IO.Ports;
 using System.Text;
@@ -25,6 +26,9 @@ namespace DeviceSim
       private readonly Dictionary<int, ushort> _regs = new Dictionary<int, ushort>();
       private readonly HashSet<int> _counters = new HashSet<int>();
       private int _sidReg = -1;
+      private int _bootSig, _blockSize, _resetReg = -1;
+      private byte[] _firmware, _eeprom;
+      private volatile bool _bootMode;
       private SerialPort _port;
       private Thread _thread;
       private volatile bool _running;
@@ -45,6 +49,11 @@ namespace DeviceSim
       /// <summary>Gets a line for each request and answer; null for quiet.</summary>
       public Action<string> Log { get; set; }
       public bool Running => _running;
+      /// <summary>True while the device is in its bootloader (answering ExtendedBannerBus frames).</summary>
+      public bool BootMode => _bootMode;
+      /// <summary>Copies of the bootloader's memory images (null if the map has none).</summary>
+      public byte[] Firmware { get { lock (_lock) return (byte[])_firmware?.Clone(); } }
+      public byte[] Eeprom { get { lock (_lock) return (byte[])_eeprom?.Clone(); } }
 
       /// <summary>The register's value, or null if the map has no such register.</summary>
       public ushort? GetRegister(int addr)
@@ -88,6 +97,14 @@ namespace DeviceSim
       //   sidreg <addr>                a register that holds the slave ID; writing 1-247 to it changes the ID for later requests
       //   counter <addr>               a register that adds 1 (wrapping) each time it is read; starts at 0 unless set by reg
       // Only registers named in the map exist; any other address gets exception 02.
+      // The bootloader (needs all of boot, firmware, eeprom):
+      //   boot <signature> <blocksize> <resetreg>    signature it reports (LE int), bytes per block, the register whose
+      //                                              write of GregBus.ResetMagic (0xB007) enters the bootloader
+      //   firmware <size> <fill>|ramp|<file>         firmware image: size bytes of one fill value, byte i = i & 0xFF, or
+      //   eeprom <size> <fill>|ramp|<file>           a file (path relative to the map; the rest is 0xFF)
+      //   fwversion <offset> <part> <maj> <min> <build>    at offset: build, min, maj, then part (3 bytes, low first)
+      //   eepversion <offset> <part> <maj> <min> <build>   at offset: part (3 bytes, low first), 0, maj, min, build
+      // The version offset is the loader's version block * blocksize + version index - 5 (see Bootload/BootLoaders.xml).
       private void LoadMap(string[] lines)
       {
          for (int i = 0; i < lines.Length; i++)
@@ -126,6 +143,14 @@ namespace DeviceSim
                      _counters.Add((int)Num(f[1]));
                      _regs.TryAdd((int)Num(f[1]), 0);
                      break;
+                  case "boot":
+                     (_bootSig, _blockSize, _resetReg) = ((int)Num(f[1]), (int)Num(f[2]), (int)Num(f[3]));
+                     _regs.TryAdd(_resetReg, 0);
+                     break;
+                  case "firmware": _firmware = Image(f); break;
+                  case "eeprom": _eeprom = Image(f); break;
+                  case "fwversion": Poke(_firmware, f, new[] { f[5], f[4], f[3] }, new string[0]); break;
+                  case "eepversion": Poke(_eeprom, f, new string[0], new[] { "0", f[3], f[4], f[5] }); break;
                   default: throw new FormatException("unknown keyword " + f[0]);
                }
             }
@@ -136,6 +161,31 @@ namespace DeviceSim
          }
          if (_sidReg >= 0) _regs[_sidReg] = SlaveID;
       } // LoadMap()
+
+      private byte[] Image(string[] f)
+      {
+         var img = new byte[Num(f[1])];
+         if (char.IsDigit(f[2][0])) Array.Fill(img, (byte)Num(f[2]));
+         else if (f[2] == "ramp") for (int i = 0; i < img.Length; i++) img[i] = (byte)i;
+         else
+         {
+            byte[] file = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(MapPath)), f[2]));
+            if (file.Length > img.Length) throw new FormatException(f[2] + " is larger than " + img.Length + " bytes");
+            Array.Fill(img, (byte)0xFF);
+            file.CopyTo(img, 0);
+         }
+         return img;
+      } // Image()
+
+      /// <summary>Writes before, the part number (3 bytes, low first), then after into img at offset f[1].</summary>
+      private static void Poke(byte[] img, string[] f, string[] before, string[] after)
+      {
+         int part = (int)Num(f[2]), at = (int)Num(f[1]);
+         var bytes = before.Select(b => (byte)Num(b)).Concat(new[] { (byte)part, (byte)(part >> 8), (byte)(part >> 16) })
+                           .Concat(after.Select(b => (byte)Num(b))).ToArray();
+         if (img == null || at < 0 || at + bytes.Length > img.Length) throw new FormatException("version outside its image (define the image first)");
+         bytes.CopyTo(img, at);
+      } // Poke()
 
       private static long Num(string s)
       {
@@ -195,6 +245,12 @@ namespace DeviceSim
          int sidIdx = _sidReg - start;
          if (sidIdx >= 0 && sidIdx < count && (values[sidIdx] < 1 || values[sidIdx] > 247)) return Error(req, 0x03);
          for (int k = 0; k < count; k++) _regs[start + k] = values[k];
+         int resetIdx = _resetReg - start;
+         if (resetIdx >= 0 && resetIdx < count && values[resetIdx] == GregBus.ResetMagic && _firmware != null && _eeprom != null)
+         {
+            _bootMode = true;                   // after this reply, the bootloader answers
+            Log?.Invoke("enters its bootloader");
+         }
          if (sidIdx >= 0 && sidIdx < count) SlaveID = (byte)values[sidIdx];     // the reply still goes out from the old ID
          return new List<byte> { req[0], req[1], req[2], req[3], req[4], req[5] };
       } // WriteMultiple()
@@ -204,6 +260,70 @@ namespace DeviceSim
          return new List<byte> { req[0], (byte)(req[1] | 0x80), code };
       } // Error()
       #endregion // Modbus requests
+
+      #region // Bootloader requests
+      /// <summary>Acts on one boot request [addr, cmd, len, data...] and returns its reply (a refusal: cmd | 0x80, one byte 1).</summary>
+      public List<byte> HandleBoot(IList<byte> req)
+      {
+         byte cmd = req[1];
+         var data = req.Skip(3).ToList();
+         int at = data.Count >= 2 ? (data[0] | (data[1] << 8)) * _blockSize : -1;
+         List<byte> answer = null;
+         lock (_lock)
+         {
+            byte[] mem = (cmd == 1 || cmd == 3) ? _firmware : (cmd == 2 || cmd == 4) ? _eeprom : null;
+            bool inside = mem != null && at >= 0 && at + _blockSize <= mem.Length;
+            switch ((ExtendedBannerBus.Commands)cmd)
+            {
+               case ExtendedBannerBus.Commands.CMD_READ_SIGNATURE:
+                  answer = new List<byte> { (byte)_bootSig, (byte)(_bootSig >> 8), (byte)(_bootSig >> 16), (byte)(_bootSig >> 24) };
+                  break;
+               case ExtendedBannerBus.Commands.CMD_READ_FIRMWARE_BLOCK:
+               case ExtendedBannerBus.Commands.CMD_READ_EEPROM_BLOCK:
+                  if (inside && data.Count == 2) answer = data.Concat(mem.Skip(at).Take(_blockSize)).ToList();
+                  break;
+               case ExtendedBannerBus.Commands.CMD_WRITE_FIRMWARE_BLOCK:
+               case ExtendedBannerBus.Commands.CMD_WRITE_EEPROM:
+                  if (inside && data.Count == 2 + _blockSize)
+                  {
+                     data.Skip(2).ToArray().CopyTo(mem, at);
+                     answer = new List<byte> { 0 };
+                  }
+                  break;
+            }
+            if (answer != null) RequestCount++;
+         }
+         var reply = new List<byte> { req[0], answer == null ? (byte)(cmd | ExtendedBannerBus.Refused) : cmd };
+         answer ??= new List<byte> { 1 };
+         reply.Add((byte)answer.Count);
+         reply.AddRange(answer);
+         return reply;
+      } // HandleBoot()
+
+      /// <summary>Answers every whole boot frame at the front of buf; the first byte that does not start one (a Modbus
+      /// request) ends the bootloader and stays in buf for the Modbus framing.</summary>
+      private void TakeBootFrames(List<byte> buf)
+      {
+         while (buf.Count > 0)
+         {
+            if (buf[0] != ExtendedBannerBus.BootAddress)
+            {
+               _bootMode = false;
+               Log?.Invoke("leaves its bootloader");
+               return;
+            }
+            if (!ExtendedBannerBus.Complete(buf)) return;
+            byte[] frame = buf.Take(5 + buf[2]).ToArray();
+            buf.RemoveRange(0, frame.Length);
+            var req = ExtendedBannerBus.Decode(frame);
+            Log?.Invoke("RX boot " + Comms.FrameText(frame) + (req == null ? "  (bad CRC, dropped)" : ""));
+            if (req == null) continue;
+            byte[] tx = ExtendedBannerBus.Encode(HandleBoot(req));
+            _port.Write(tx, 0, tx.Length);
+            Log?.Invoke("TX boot " + Comms.FrameText(tx));
+         }
+      } // TakeBootFrames()
+      #endregion // Bootloader requests
 
       #region // Serial line
       private void Run()
@@ -224,7 +344,8 @@ namespace DeviceSim
                   if (quiet)
                   {
                      // A frame of unknown length ends at the gap: act on it if its CRC is good, else drop it.
-                     if (buf[0] != (byte)':') Answer(buf.ToArray(), false);
+                     if (_bootMode) Log?.Invoke("dropped partial boot frame " + Comms.FrameText(buf));
+                     else if (buf[0] != (byte)':') Answer(buf.ToArray(), false);
                      else Log?.Invoke("dropped partial ASCII frame " + Comms.FrameText(buf));
                      buf.Clear();
                   }
@@ -235,9 +356,10 @@ namespace DeviceSim
                if (Options.Echo) _port.Write(chunk, 0, n);
                buf.AddRange(chunk.Take(n));
                lastRx = DateTime.UtcNow;
-               // Bootloader mode (ExtendedBannerBus frames, entered through GregBus.ResetDevice) plugs in here: while the
-               // device is in its bootloader, hand buf to the boot protocol instead of the Modbus framing below.
-               TakeFrames(buf);
+               // Bootloader mode (ExtendedBannerBus frames, entered through GregBus.ResetDevice): boot frames go to the
+               // boot protocol; the first Modbus request ends it and goes on to the Modbus framing.
+               if (_bootMode) TakeBootFrames(buf);
+               if (!_bootMode) TakeFrames(buf);
             }
             catch (Exception ex) when (_running && (ex is IOException || ex is TimeoutException || ex is InvalidOperationException))
             {
