@@ -2455,7 +2455,10 @@ namespace BellaNiaTel
         }
         private void CollapseAllParamsGroupsCMDImpl()
         {
-
+            foreach (var grp in AllParamsGroups.Where(g => g.GroupIcon.Contains("downarrow")).ToList())
+            {
+                TapOnAllParamsGroupImpl(grp);
+            }
         }
 
         private void LoadedTableGraphWindowImpl(object chart)
@@ -3078,9 +3081,9 @@ namespace BellaNiaTel
         /// <summary>
         /// Builds register bytes for a header item. Byte-sized values go in the low byte of the
         /// last register, with zeros before it: NumRegs 2 and value 5 give 0, 0, 0, 5. Unsigned
-        /// ints are appended in BitConverter's host byte order, with no reversal. Strings are
-        /// UTF-8, padded with zeros to NumRegs * 2 bytes; a longer string is not cut. An unhandled
-        /// ValueType gives an empty list.
+        /// ints go high byte first, as the device reads them. Strings are UTF-8, padded with zeros
+        /// to NumRegs * 2 bytes; a longer string is not cut. An unhandled ValueType gives an empty
+        /// list.
         /// </summary>
         private List<byte> GetDataBytesForWrite(DeviceHeaderItem curItem)
         {
@@ -3107,12 +3110,12 @@ namespace BellaNiaTel
                     if (curItem.NumRegs == 1)
                     {
                         var tmpBytes = BitConverter.GetBytes((ushort)valToConv);
-                        retVal.AddRange(tmpBytes);
+                        retVal.AddRange(Enumerable.Reverse(tmpBytes));
                     }
                     else if (curItem.NumRegs == 2)
                     {
                         var tmpBytes = BitConverter.GetBytes((uint)valToConv);
-                        retVal.AddRange(tmpBytes);
+                        retVal.AddRange(Enumerable.Reverse(tmpBytes));
                     }
                 }
             }
@@ -3138,7 +3141,7 @@ namespace BellaNiaTel
                 {
                     tmpBytes = BitConverter.GetBytes(uint.Parse(curItem.Value));
                 }
-                retVal.AddRange(tmpBytes);
+                retVal.AddRange(Enumerable.Reverse(tmpBytes));
             }
             else if (curItem.ValueType.Equals("string"))
             {
@@ -3263,6 +3266,8 @@ namespace BellaNiaTel
                 CheckForChangesInAllParamsGrps();
                 await Task.Run(() =>
                 {
+                    // WroteChgs marks the bit-field rows already written in this pass only.
+                    AllParamsData.ToList().ForEach(row => row.WroteChgs = false);
                     foreach (var curItem in AllParamsData)
                     {
                         if (!curItem.AccessRights.ToLower().Contains("ro") && !curItem.WroteChgs)
