@@ -65,11 +65,12 @@ namespace BellaNiaTel.Tests
             return device;
         }
 
-        /// <summary>Main page → Connect → dialog's Connect; waits until the connect attempt is over.</summary>
-        public void Connect()
+        /// <summary>Main page → Connect → slave ID → dialog's Connect; waits until the connect attempt is over.</summary>
+        public void Connect(int slaveID = 1)
         {
             Run("tap Connect");
             WaitForRoute("ConnectDlg");
+            Run($"enter SIDEntry {slaveID}");
             Run("tap Connect");
             WaitUntil(() => !Vm.ConnectingToDev, "the connect attempt");
         }
