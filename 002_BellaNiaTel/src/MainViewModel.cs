@@ -3646,12 +3646,16 @@ namespace BellaNiaTel
                                     newPt.TimeVal = newTime;
                                     newPt.YValue = curVal;
                                     // ChartData is bound to the chart, so it is changed only
-                                    // through the main thread.
-                                    ExeOnMainThread(() => ChartData.Add(newPt));
-                                    if (ChartData.Count > MAXNUMDEMOGRAPHPTS)
+                                    // through the main thread; the point limit is checked there
+                                    // too, after the add has run.
+                                    ExeOnMainThread(() =>
                                     {
-                                        ExeOnMainThread(() => ChartData.RemoveAt(0));
-                                    }
+                                        ChartData.Add(newPt);
+                                        if (ChartData.Count > MAXNUMDEMOGRAPHPTS)
+                                        {
+                                            ChartData.RemoveAt(0);
+                                        }
+                                    });
                                     var lastNameTmp1 = "";
                                     var lastUnits1 = "";
                                     var lastNameTmp2 = "";
