@@ -2325,6 +2325,9 @@ namespace BellaNiaTel
         {
             _cancelTokenSource = new CancellationTokenSource();
             tWatcher = new TrafficWatcher();
+            tWatcher.BindingContext = this;
+            Application.Current.OpenWindow(new Window(tWatcher));
+            trafficTimer.Change(0, 500);
         }
 
         /// <summary>

@@ -6,4 +6,11 @@ public partial class TrafficWatcher : ContentPage
     {
         InitializeComponent();
     }
+
+    // The watcher's window closing stops the traffic refresh it started.
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+        ((MainViewModel)BindingContext).TurnOffTrafficTimer();
+    }
 }

@@ -626,11 +626,15 @@ public sealed class HeadlessHost
                 Need(rest, "answer yes|no");
                 Emit("answered: " + AnswerDialog(rest));
                 break;
+            case "close":
+                // The close box of the newest secondary window.
+                App.CloseWindow(OtherWindows().LastOrDefault() ?? throw new HostCommandException("no other window is open"));
+                break;
             case "quit":
                 QuitRequested = true;
                 break;
             default:
-                throw new HostCommandException($"unknown command '{verb}' (show, tap TEXT, enter NAME VALUE, answer yes|no, wait MS, quit)");
+                throw new HostCommandException($"unknown command '{verb}' (show, tap TEXT, enter NAME VALUE, answer yes|no, close, wait MS, quit)");
         }
     }
 
