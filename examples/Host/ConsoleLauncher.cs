@@ -48,7 +48,10 @@ public sealed class ConsoleLauncher : ILauncher
         var log = Path.Combine(dir, "opened.log");
         var script = Path.Combine(dir, "xdg-open");
         File.WriteAllText(script, $"#!/bin/sh\n[ -e \"$1\" ] && s=exists || s=missing\necho \"LAUNCH: shell $1 ($s)\" | tee -a '{log}'\n");
-        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        if (!OperatingSystem.IsWindows())
+        {
+            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        }
         Environment.SetEnvironmentVariable("PATH", dir + ":" + Environment.GetEnvironmentVariable("PATH"));
         return log;
     }

@@ -126,40 +126,18 @@ internal sealed class UiInspector
                 return string.IsNullOrEmpty(text) ? null : $"label: {OneLine(text)}";
             case Button button:
                 return $"button: {OneLine(button.Text)} [{(button.IsEnabled ? "enabled" : "disabled")}]";
-            case ImageButton imageButton:
-                return $"button: {name} [{(imageButton.IsEnabled ? "enabled" : "disabled")}]";
             case Entry entry:
                 return $"entry {name}: {OneLine(entry.Text)}{state}";
-            case Editor editor:
-                return $"editor {name}: {OneLine(editor.Text)}{state}";
-            case SearchBar search:
-                return $"search {name}: {OneLine(search.Text)}{state}";
             case Picker picker:
                 return $"picker {name}: {OneLine(PickerText(picker))} [{string.Join("|", picker.Items)}]{state}";
-            case DatePicker date:
-                return $"date {name}: {date.Date?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)}{state}";
-            case TimePicker time:
-                return $"time {name}: {time.Time}{state}";
             case CheckBox check:
                 return $"checkbox {name}: {check.IsChecked}{state}";
-            case Switch sw:
-                return $"switch {name}: {sw.IsToggled}{state}";
-            case RadioButton radio:
-                return $"radio {name}: {OneLine(radio.Content?.ToString())} {radio.IsChecked}{state}";
             case Stepper stepper:
                 return $"stepper {name}: {stepper.Value.ToString(CultureInfo.InvariantCulture)}{state}";
-            case Slider slider:
-                return $"slider {name}: {slider.Value.ToString(CultureInfo.InvariantCulture)}{state}";
             case ProgressBar progress:
                 return $"progress {name}: {progress.Progress.ToString("0.###", CultureInfo.InvariantCulture)}";
             case ActivityIndicator busy:
                 return busy.IsRunning ? $"busy {name}: running" : null;
-            case TextCell cell:
-                return $"cell: {OneLine(cell.Text)}" + (string.IsNullOrEmpty(cell.Detail) ? "" : $" | {OneLine(cell.Detail)}");
-            case SwitchCell switchCell:
-                return $"switch {OneLine(switchCell.Text)}: {switchCell.On}";
-            case EntryCell entryCell:
-                return $"entry {OneLine(entryCell.Label)}: {OneLine(entryCell.Text)}";
             default:
                 return null;
         }
@@ -352,13 +330,6 @@ internal sealed class UiInspector
                 {
                     return result;
                 }
-                foreach (var tool in page.ToolbarItems)
-                {
-                    if (Matches(tool.Text, text, exact))
-                    {
-                        return ActivateMenuItem(tool, $"toolbar item '{tool.Text}'", true);
-                    }
-                }
             }
             if (shell != null)
             {
@@ -389,17 +360,6 @@ internal sealed class UiInspector
             {
                 case Button button when Matches(button.Text, text, exact):
                     return ClickButton(button);
-                case ImageButton imageButton when Matches(imageButton.AutomationId, text, exact):
-                    if (!imageButton.IsEnabled || !IsEffectivelyEnabled(imageButton))
-                    {
-                        throw new HostCommandException($"'{text}' is disabled");
-                    }
-                    ((IImageButton)imageButton).Pressed();
-                    ((IImageButton)imageButton).Released();
-                    ((IImageButton)imageButton).Clicked();
-                    return $"image button '{text}'";
-                case TextCell cell when Matches(cell.Text, text, exact):
-                    return TapCell(cell, node);
                 case View view when HasTap(view) && Matches(view.AutomationId, text, exact):
                     return TapView(view, text);
                 case Label label when Matches(LabelText(label), text, exact):
@@ -459,20 +419,6 @@ internal sealed class UiInspector
             }
         }
         return $"tile '{text}'";
-    }
-
-    private static string TapCell(TextCell cell, Node node)
-    {
-        if (!cell.IsEnabled)
-        {
-            throw new HostCommandException($"'{cell.Text}' is disabled");
-        }
-        if (cell.Command?.CanExecute(cell.CommandParameter) == true)
-        {
-            cell.Command.Execute(cell.CommandParameter);
-            return $"cell '{cell.Text}'";
-        }
-        return SelectItem(node);
     }
 
     private static string SelectItem(Node node)
@@ -622,12 +568,6 @@ internal sealed class UiInspector
                 }
                 entry.Text = value;
                 break;
-            case Editor editor:
-                editor.Text = value;
-                break;
-            case SearchBar search:
-                search.Text = value;
-                break;
             case Picker picker:
                 var items = picker.Items.ToList();
                 var index = items.IndexOf(value);
@@ -644,23 +584,8 @@ internal sealed class UiInspector
             case CheckBox check:
                 check.IsChecked = ParseBool(value);
                 break;
-            case Switch sw:
-                sw.IsToggled = ParseBool(value);
-                break;
-            case RadioButton radio:
-                radio.IsChecked = ParseBool(value);
-                break;
             case Stepper stepper:
                 stepper.Value = ParseDouble(value);
-                break;
-            case Slider slider:
-                slider.Value = ParseDouble(value);
-                break;
-            case DatePicker date:
-                date.Date = DateTime.Parse(value, CultureInfo.InvariantCulture);
-                break;
-            case TimePicker time:
-                time.Time = TimeSpan.Parse(value, CultureInfo.InvariantCulture);
                 break;
             default:
                 throw new HostCommandException($"'{name}' ({target.GetType().Name}) takes no input");

@@ -1,7 +1,6 @@
 // Stand-in for the outside comms library CommsLibNetX (not served by any package registry): the bus connection.
 // Only the members this project calls, plus Transact() and the read-only settings that ModbusProto and GregBus use.
 // Serial (and ConnectionUART) go through System.IO.Ports.SerialPort, TCP through TcpClient. One lock serialises bus use.
-using System.Collections;
 using System.IO.Ports;
 using System.Net.Sockets;
 using System.Text;
@@ -33,7 +32,6 @@ namespace CommsLibNetX
       public StopBits StopBits => StopBits.One;
       public int Retries { get; private set; }
       public int ReplyTimeoutMs { get; private set; } = 1000;
-      public TimeoutPolicy Policy { get; private set; }
       public string IpAddr { get; private set; } = "";
       public int IpPort { get; private set; }
       public CancellationToken Token { get; private set; }
@@ -132,7 +130,6 @@ namespace CommsLibNetX
       {
          lock (_busLock)
          {
-            Policy = policy;
             CommPort = commPort ?? "";
             Connection = connType;
             Retries = Math.Max(retries, 0);
@@ -247,7 +244,7 @@ namespace CommsLibNetX
    /// Bounded list of traffic lines (newest last). Count and CopyTo may be called from another thread while the bus thread adds:
    /// CopyTo copies under the lock and never writes past the end of the array (it copies the newest lines that fit).
    /// </summary>
-   public class CommsLog : IEnumerable<string>
+   public class CommsLog
    {
       private readonly object _lock = new object();
       private readonly Queue<string> _lines = new Queue<string>();
@@ -272,11 +269,6 @@ namespace CommsLibNetX
          }
       } // Add()
 
-      public void Clear()
-      {
-         lock (_lock) _lines.Clear();
-      } // Clear()
-
       public void CopyTo(string[] array, int index)
       {
          lock (_lock)
@@ -291,9 +283,5 @@ namespace CommsLibNetX
       {
          lock (_lock) return _lines.ToArray();
       } // ToArray()
-
-      public IEnumerator<string> GetEnumerator() => ((IEnumerable<string>)ToArray()).GetEnumerator(); // GetEnumerator()
-
-      IEnumerator IEnumerable.GetEnumerator() => GetEnumerator(); // IEnumerable.GetEnumerator()
    } // public class CommsLog
 } // namespace CommsLibNetX

@@ -19,8 +19,6 @@ namespace CommsLibNetX
       public List<byte> Payload { get; } = new List<byte>();
       /// <summary>Decoded reply [addr, fn, data...] without CRC/LRC; null on no reply, a bad check, a wrong address or an exception reply.</summary>
       public List<byte> RXMessageBin { get; private set; }
-      /// <summary>Modbus exception code of the last reply (0 if none).</summary>
-      public byte ExceptionCode { get; private set; }
       public bool ExpectsResponse { get; set; } = true;
 
       /// <summary>Nothing to open: the Comms connection is opened by its Configure calls.</summary>
@@ -63,7 +61,6 @@ namespace CommsLibNetX
          for (int i = 0; i < tries; i++)
          {
             RXMessageBin = null;
-            ExceptionCode = 0;
             var rx = _comms.Transact(frame, ExpectsResponse ? (ascii ? AsciiComplete : RtuComplete) : null, timeoutMs, singleWire);
             if (rx == null)
             {
@@ -80,7 +77,6 @@ namespace CommsLibNetX
             }
             if (reply[1] == (TXCommand | 0x80))
             {
-               ExceptionCode = reply.Count > 2 ? reply[2] : (byte)0;
                return false;                    // the device answered with a Modbus exception
             }
             if (reply[1] == TXCommand)

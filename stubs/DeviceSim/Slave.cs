@@ -48,7 +48,6 @@ namespace DeviceSim
       public int RequestCount { get; private set; }
       /// <summary>Gets a line for each request and answer; null for quiet.</summary>
       public Action<string> Log { get; set; }
-      public bool Running => _running;
       /// <summary>True while the device is in its bootloader (answering ExtendedBannerBus frames).</summary>
       public bool BootMode => _bootMode;
       /// <summary>Copies of the bootloader's memory images (null if the map has none).</summary>
