@@ -732,40 +732,28 @@ public sealed class HeadlessHost
     /// <summary>Waits for an output line (from index fromLine on) that the predicate accepts.</summary>
     public string WaitForLine(Func<string, bool> match, TimeSpan timeout, int fromLine = 0)
     {
-        var end = DateTime.UtcNow + timeout;
-        while (true)
-        {
-            lock (_linesGate)
-            {
-                for (var i = fromLine; i < _lines.Count; i++)
-                {
-                    if (match(_lines[i]))
-                    {
-                        return _lines[i];
-                    }
-                }
-            }
-            if (DateTime.UtcNow > end)
-            {
-                return null;
-            }
-            Thread.Sleep(20);
-        }
+        return WaitForEntry(_lines, match, timeout, fromLine);
     }
 
     /// <summary>Waits for a dialog (from index fromDialog on) that the predicate accepts.</summary>
     public HostDialog WaitForDialog(Func<HostDialog, bool> match, TimeSpan timeout, int fromDialog = 0)
+    {
+        return WaitForEntry(_dialogs, match, timeout, fromDialog);
+    }
+
+    /// <summary>Polls a list the host appends to (under _linesGate) for an entry from index from on; null when none comes in time.</summary>
+    private T WaitForEntry<T>(List<T> entries, Func<T, bool> match, TimeSpan timeout, int from) where T : class
     {
         var end = DateTime.UtcNow + timeout;
         while (true)
         {
             lock (_linesGate)
             {
-                for (var i = fromDialog; i < _dialogs.Count; i++)
+                for (var i = from; i < entries.Count; i++)
                 {
-                    if (match == null || match(_dialogs[i]))
+                    if (match == null || match(entries[i]))
                     {
-                        return _dialogs[i];
+                        return entries[i];
                     }
                 }
             }

@@ -32,10 +32,7 @@ namespace BellaNiaTel.Tests
         /// <summary>Main page → Connect → slave ID 7 → Connect; then the page behind the tile.</summary>
         private void ConnectAndOpen(string tile, string page)
         {
-            _app.Run("tap Connect");
-            _app.WaitForRoute("ConnectDlg");
-            _app.Run("enter SIDEntry 7");
-            _app.Run("tap Connect");
+            _app.Connect(7);
             _app.WaitForRoute("TopLevelPage");
             _app.Run("tap " + tile);
             _app.WaitForRoute(page);

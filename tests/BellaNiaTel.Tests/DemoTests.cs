@@ -24,10 +24,7 @@ namespace BellaNiaTel.Tests
         private AppFixture.Device OpenDemo(string map, string page, int sid = 1)
         {
             var device = _app.Attach(map);
-            _app.Run("tap Connect");
-            _app.WaitForRoute("ConnectDlg");
-            _app.Run($"enter SIDEntry {sid}");
-            _app.Run("tap Connect");
+            _app.Connect(sid);
             _app.WaitForRoute("TopLevelPage");
             _app.Run("tap Demo");
             _app.WaitForRoute(page);

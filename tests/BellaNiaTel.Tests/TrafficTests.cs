@@ -18,10 +18,7 @@ namespace BellaNiaTel.Tests
         public void TrafficViewShowsThePollsFramesUntilItIsClosed()
         {
             using var device = _app.Attach("tank812001");
-            _app.Run("tap Connect");
-            _app.WaitForRoute("ConnectDlg");
-            _app.Run("enter SIDEntry 7");
-            _app.Run("tap Connect");
+            _app.Connect(7);
             _app.WaitForRoute("TopLevelPage");
             var vm = _app.Vm;
 
