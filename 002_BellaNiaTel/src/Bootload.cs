@@ -325,12 +325,12 @@ namespace BellaNiaTel
         }
 
         /// <summary>
-        /// Splits buffer into whole blocks; integer division drops any trailing partial block, and
-        /// the 0xFF padding only applies when buffer is shorter than fileSize.
+        /// Splits the first fileSize bytes into blocks; a trailing partial block, and any part past
+        /// the end of buffer, is padded with 0xFF.
         /// </summary>
         private void BannerBus_BreakupBinaryFile(List<byte> buffer, int fileSize, ref List<List<byte>> eeprom)
         {
-            for (int iter = 0; iter < fileSize / CurrentBootloader.Blocksize; iter++)
+            for (int iter = 0; iter < (fileSize + CurrentBootloader.Blocksize - 1) / CurrentBootloader.Blocksize; iter++)
             {
                 List<byte> currentBlock = new List<byte>();
                 int current_start = iter * CurrentBootloader.Blocksize;
@@ -422,7 +422,7 @@ namespace BellaNiaTel
                     if (ClosedEEPROMBlocks != null && ClosedEEPROMBlocks.Count >= 1 && ClosedEEPROMBlocks[0].Count == blockSize)
                     {
                         rtnVal = true;
-                        versionString = PartNumberAndVersion(index, CurrentBootloader.EEPROMVersionFormat, ClosedEEPROMBlocks[0], true);
+                        versionString = PartNumberAndVersion(index, CurrentBootloader.HexVersionFormat, ClosedEEPROMBlocks[0], true);
                     }
                 }
 
@@ -480,13 +480,12 @@ namespace BellaNiaTel
 
                     //Then blast the read commands for the HEX file
                     List<List<byte>> ClosedHEXBlocks = new List<List<byte>>();
-                    // Expected count is FirmwareSize / Blocksize, yet reading starts at
-                    // MinFWAddress / Blocksize, so the count only matches when the firmware starts
-                    // at block 0; otherwise an empty list is returned.
+                    // FirmwareSize bytes from the first firmware block, MinFWAddress / Blocksize;
+                    // a short read returns an empty list.
                     int numPacketsToReceive = CurrentBootloader.FirmwareSize / CurrentBootloader.Blocksize;
                     var dbg1 = string.Format("Current Bootloader: {0}; FWSize: {1}, BlockSize: {2}", CurrentBootloader.PartNumber, CurrentBootloader.FirmwareSize, CurrentBootloader.Blocksize);
                     var dbg2 =string.Format("Total blocks to read: {0}", numPacketsToReceive);
-                    ClosedHEXBlocks = BannerBus_ReadHexBlocks(commsIfc,commPort, baudRate, paritySel, Convert.ToUInt16(CurrentBootloader.MinFWAddress / CurrentBootloader.Blocksize), Convert.ToUInt16(CurrentBootloader.FirmwareSize / CurrentBootloader.Blocksize));
+                    ClosedHEXBlocks = BannerBus_ReadHexBlocks(commsIfc,commPort, baudRate, paritySel, Convert.ToUInt16(CurrentBootloader.MinFWAddress / CurrentBootloader.Blocksize), Convert.ToUInt16((CurrentBootloader.MinFWAddress + CurrentBootloader.FirmwareSize) / CurrentBootloader.Blocksize));
 
                     if (ClosedHEXBlocks != null && ClosedHEXBlocks.Count == numPacketsToReceive)
                     {
@@ -525,9 +524,9 @@ namespace BellaNiaTel
 
                     //Then blast the read commands for the EEPROM
                     List<List<byte>> ClosedEEPROMBlocks = new List<List<byte>>();
-                    // Same count rule as the firmware read, using EEPSize and MinEEPAddress.
+                    // Same rule as the firmware read: EEPSize bytes from MinEEPAddress.
                     int numPacketsToReceive = CurrentBootloader.EEPSize / CurrentBootloader.Blocksize;
-                    ClosedEEPROMBlocks = BannerBus_ReadEEPROMBlocks(commsIfc, commPort, baudRate, paritySel, Convert.ToUInt16(CurrentBootloader.MinEEPAddress / CurrentBootloader.Blocksize), Convert.ToUInt16(CurrentBootloader.EEPSize / CurrentBootloader.Blocksize));
+                    ClosedEEPROMBlocks = BannerBus_ReadEEPROMBlocks(commsIfc, commPort, baudRate, paritySel, Convert.ToUInt16(CurrentBootloader.MinEEPAddress / CurrentBootloader.Blocksize), Convert.ToUInt16((CurrentBootloader.MinEEPAddress + CurrentBootloader.EEPSize) / CurrentBootloader.Blocksize));
 
                     if (ClosedEEPROMBlocks != null && ClosedEEPROMBlocks.Count == numPacketsToReceive)
                     {
@@ -570,15 +569,15 @@ namespace BellaNiaTel
 
                 if (retVal == true) {
 
-                    rtn = BannerBus_UniversalWrite(commsIfc, commPort, baudRate, paritySel, ClosedHEXBlocks, ExtendedBannerBus.Commands.CMD_WRITE_FIRMWARE_BLOCK, Convert.ToUInt16(CurrentBootloader.MinFWAddress));
+                    rtn = BannerBus_UniversalWrite(commsIfc, commPort, baudRate, paritySel, ClosedHEXBlocks, ExtendedBannerBus.Commands.CMD_WRITE_FIRMWARE_BLOCK, Convert.ToUInt16(CurrentBootloader.MinFWAddress / CurrentBootloader.Blocksize));
 
                     //Verify the writing worked
                     if (rtn == true)
                     {
                         bootLoadVM.UpdateBtLoadProgBarLabel("Reading...");
                         //Then read the HEX file from the spDevice
-                        List<List<byte>> VerifyHexPackets = BannerBus_UniversalRead(commsIfc, commPort, baudRate, paritySel, (ushort)(CurrentBootloader.MinFWAddress), 
-                            (ushort)((CurrentBootloader.MinFWAddress + sizeToWrite) / CurrentBootloader.Blocksize), ExtendedBannerBus.Commands.CMD_READ_FIRMWARE_BLOCK);
+                        List<List<byte>> VerifyHexPackets = BannerBus_UniversalRead(commsIfc, commPort, baudRate, paritySel, (ushort)(CurrentBootloader.MinFWAddress / CurrentBootloader.Blocksize), 
+                            (ushort)(CurrentBootloader.MinFWAddress / CurrentBootloader.Blocksize + ClosedHEXBlocks.Count), ExtendedBannerBus.Commands.CMD_READ_FIRMWARE_BLOCK);
                         // Too few read-back blocks fails the write, which also keeps the byte
                         // comparison below inside range.
                         if (VerifyHexPackets == null || VerifyHexPackets.Count < ClosedHEXBlocks.Count)
@@ -650,17 +649,16 @@ namespace BellaNiaTel
 
                 if (retVal == true)
                 {
-                    rtn = BannerBus_UniversalWrite(commsIfc, commPort, baudRate, paritySel, ClosedEEPROMBlocks, ExtendedBannerBus.Commands.CMD_WRITE_EEPROM, Convert.ToUInt16(CurrentBootloader.MinEEPAddress));
+                    rtn = BannerBus_UniversalWrite(commsIfc, commPort, baudRate, paritySel, ClosedEEPROMBlocks, ExtendedBannerBus.Commands.CMD_WRITE_EEPROM, Convert.ToUInt16(CurrentBootloader.MinEEPAddress / CurrentBootloader.Blocksize));
 
                     //Verify the writing worked
                     if (rtn == true)
                     {
 
                         List<List<byte>> VerifyHexPackets = new List<List<byte>>();
-                        // Read-back range ends at sizeToWrite / Blocksize as an absolute block
-                        // number, so the count check assumes MinEEPAddress is 0.
-                        ushort numPacketsToReceive = (ushort)(sizeToWrite/CurrentBootloader.Blocksize);
-                        VerifyHexPackets = BannerBus_ReadEEPROMBlocks(commsIfc, commPort, baudRate, paritySel, Convert.ToUInt16(CurrentBootloader.MinEEPAddress / CurrentBootloader.Blocksize),  numPacketsToReceive);
+                        // Reads back the blocks written, from the first configuration block.
+                        ushort numPacketsToReceive = (ushort)ClosedEEPROMBlocks.Count;
+                        VerifyHexPackets = BannerBus_ReadEEPROMBlocks(commsIfc, commPort, baudRate, paritySel, Convert.ToUInt16(CurrentBootloader.MinEEPAddress / CurrentBootloader.Blocksize), Convert.ToUInt16(CurrentBootloader.MinEEPAddress / CurrentBootloader.Blocksize + numPacketsToReceive));
                         if (VerifyHexPackets != null && VerifyHexPackets.Count == numPacketsToReceive)
                         {
                             for (var ct1 = 0; ct1 < ClosedEEPROMBlocks.Count; ct1++)

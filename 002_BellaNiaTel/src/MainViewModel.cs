@@ -888,10 +888,12 @@ namespace BellaNiaTel
         {
             string retval = "fail";
             bool clickSuccess = false;
-            // An empty SID means slave 1. A non-numeric SID throws here, outside the try below.
-            SlaveIDVal = string.IsNullOrEmpty(userSID) ? 1 : int.Parse(userSID);
+            _xmlError = false;
             try
             {
+                // An empty SID means slave 1. A non-numeric SID throws, and the catch below
+                // reports it as a failed connect.
+                SlaveIDVal = string.IsNullOrEmpty(userSID) ? 1 : int.Parse(userSID);
                 if (!string.IsNullOrEmpty(BaudRate) && !string.IsNullOrEmpty(CommPort))
                 {
                     clickSuccess = await SetupModBus(int.Parse(BaudRate), CommPort, Utils.StrToParity(ParitySelection), SlaveIDVal);
@@ -1002,8 +1004,8 @@ namespace BellaNiaTel
             dataTimer = new System.Threading.Timer(TimerTask, null, Timeout.Infinite, Timeout.Infinite);
             trafficTimer = new System.Threading.Timer(TrafficDataTimerCallBack, null, Timeout.Infinite, Timeout.Infinite);
 
-            // _xmlError is static and only ever set to true, so after one XML error in this
-            // process every later connect returns "false".
+            // _xmlError is cleared at the start of each attempt, so only an XML error reported
+            // during this one returns "false".
             return _xmlError ? "false" : retval;
         }
 
@@ -1404,7 +1406,8 @@ namespace BellaNiaTel
                             }
                         }
                     }
-                    retval = BuildAllParamsDisplayList(slaveID);
+                    // A failed data-type or item pass stays a failure after the list is built.
+                    retval = BuildAllParamsDisplayList(slaveID) && retval;
                 }
             });
             ShowWriteButton = true;
@@ -1504,13 +1507,14 @@ namespace BellaNiaTel
             }
         }
         /// <summary>
-        /// Any exception while reading the types gives false instead of throwing. Types are
-        /// appended to TheModel.DataTypes, and FindDataTypeInList returns the first entry with a
-        /// matching Id.
+        /// Any exception while reading the types gives false instead of throwing. The types replace
+        /// those of any earlier device in TheModel.DataTypes, and FindDataTypeInList returns the
+        /// first entry with a matching Id.
         /// </summary>
         private bool ProcessDataTypesInMODD()
         {
             var retVal = true;
+            TheModel.DataTypes.Clear();
             try
             {
                 if (moddElm.Datatypecollection != null)
@@ -2355,6 +2359,8 @@ namespace BellaNiaTel
             LastPoint3 = null;
             UsingGraph = false;
             UsingTable = false;
+            UsingReadWrite = false;
+            RWPageModbusList.Clear();
             TableData.Clear();
             AllParamsData.Clear();
             AllParamsGroups.Clear();
@@ -2688,11 +2694,17 @@ namespace BellaNiaTel
         }
         /// <summary>
         /// Sends function 0x10 (write multiple registers) with one register to the current SID; the
-        /// new SID goes in that register's low byte. UserSID must parse as a byte (0 to 255).
+        /// new SID goes in that register's low byte. UserSID must parse as a byte (0 to 255), or
+        /// nothing is sent.
         /// SlaveIDVal changes only when the send succeeds.
         /// </summary>
         private async void SetSIDCMDImpl()
         {
+            // An ID that is not a byte (e.g. an empty field after a failed search) sends nothing.
+            if (!byte.TryParse(UserSID, out byte newSID))
+            {
+                return;
+            }
             if (gregBus == null)
             {
                 gregBus = new GregBus(_commsIfc, _commPort, _baudRate, Utils.StrToParity(ParitySelection), SlaveIDVal, SingleWireChecked);
@@ -2723,12 +2735,12 @@ namespace BellaNiaTel
                 modbusMsg.Payload.Add(2);
                 modbusMsg.Payload.Add(0);
 
-                modbusMsg.Payload.Add(byte.Parse(UserSID));
+                modbusMsg.Payload.Add(newSID);
                 usedMessages.Clear();
                 usedMessages.Add(modbusMsg);
                 if (modbusMsg.Send_NoOpenDispose(usedMessages, 25, SingleWireChecked))
                 {
-                    SlaveIDVal = int.Parse(UserSID);
+                    SlaveIDVal = newSID;
                 }
 
                 modbusMsg.Stop();
@@ -2883,8 +2895,8 @@ namespace BellaNiaTel
                 ShowWriteButton = true;
                 ShowReadButton = true;
                 ShowDisConnButton = true;
+                DoingReadWriteModbus = false;
             }
-            DoingReadWriteModbus = false;
 
         }
         private async void RWModbusPageLoadedImpl()
@@ -2939,8 +2951,8 @@ namespace BellaNiaTel
                 ShowWriteButton = true;
                 ShowReadButton = true;
                 ShowDisConnButton = true;
+                DoingReadWriteModbus = false;
             }
-            DoingReadWriteModbus = false;
 
         }
 
@@ -3067,6 +3079,9 @@ namespace BellaNiaTel
             catch(Exception e)
             {
                 ShowSpinnerOnConfigPage = false;
+                ShowWriteButton = true;
+                ShowReadButton = true;
+                ShowDisConnButton = true;
                 var expEvent = new SentryEvent()
                 {
                     Message = "Exception while Writing config",
@@ -3463,6 +3478,9 @@ namespace BellaNiaTel
             catch(Exception e)
             {
                 ShowSpinnerOnConfigPage = false;
+                ShowWriteButton = true;
+                ShowReadButton = true;
+                ShowDisConnButton = true;
                 var expEvent = new SentryEvent()
                 {
                     Message = "Exception while Writing config",
@@ -3643,7 +3661,7 @@ namespace BellaNiaTel
                                 if (modData != null)
                                 {
                                     resultListByAddr.Add((uint)addr, modData);
-                                    var curVal = double.Parse(GetValueFromModbus(modData, dataType, curItem.DispFormat, curItem.ScaleFactor, curItem.BitPos, (byte)(curItem.NumRegs), out valueType));
+                                    var curVal = double.Parse(GetValueFromModbus(modData, dataType, curItem.DispFormat, curItem.ScaleFactor, curItem.BitPos, (byte)(curItem.NumRegs), out valueType), CultureInfo.InvariantCulture);
                                     var newPt = new DataPoint(0d, 0d, "");
                                     var newTime = DateTime.Now;
                                     newPt.TimeVal = newTime;
@@ -3700,7 +3718,9 @@ namespace BellaNiaTel
                     if (UsingTable)
                     {
                         _usingModbus = true;
-                        TableData.Clear();
+                        // TableData is bound to the table, so it is changed only through the main
+                        // thread, in the order of the reads.
+                        ExeOnMainThread(TableData.Clear);
                         foreach (var curItem in TableListToPoll)
                         {
                             string str = $"DevDataItem ID: {curItem.ID}, Name: {curItem.Name}, ModbusAddr: {curItem.ModbusAddr}";
@@ -3734,7 +3754,7 @@ namespace BellaNiaTel
                                     newItem.CurTime = DateTime.Now;
                                     newItem.Name = curItem.Name;
                                     newItem.Value = val;
-                                    TableData.Add(newItem);
+                                    ExeOnMainThread(() => TableData.Add(newItem));
                                 }
                             }
                             else
@@ -3808,6 +3828,10 @@ namespace BellaNiaTel
             }
             catch (Exception)
             {
+                // A failed cycle releases the bus and the flag too, so polling and the
+                // foreground wait loops go on.
+                _usingModbus = false;
+                IsPolling = false;
             }
         }
         public void ReadModbus_wDataRcvEvent()
@@ -3840,6 +3864,7 @@ namespace BellaNiaTel
                 var str = $"Bytes to read: {bytesToRead}";
                 Thread.Sleep(500);
             }
+            mySerialPort.Close();
         }
 
         private void DataReceivedHandler(object sender, SerialDataReceivedEventArgs e)
