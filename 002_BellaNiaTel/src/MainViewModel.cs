@@ -3661,7 +3661,10 @@ namespace BellaNiaTel
                                 if (modData != null)
                                 {
                                     resultListByAddr.Add((uint)addr, modData);
-                                    var curVal = double.Parse(GetValueFromModbus(modData, dataType, curItem.DispFormat, curItem.ScaleFactor, curItem.BitPos, (byte)(curItem.NumRegs), out valueType), CultureInfo.InvariantCulture);
+                                    // A decimal display format gives invariant text (FormatValue); other
+                                    // values come in the current culture.
+                                    var curText = GetValueFromModbus(modData, dataType, curItem.DispFormat, curItem.ScaleFactor, curItem.BitPos, (byte)(curItem.NumRegs), out valueType);
+                                    var curVal = double.TryParse(curText, NumberStyles.Float, CultureInfo.InvariantCulture, out double invVal) ? invVal : double.Parse(curText);
                                     var newPt = new DataPoint(0d, 0d, "");
                                     var newTime = DateTime.Now;
                                     newPt.TimeVal = newTime;

@@ -103,6 +103,20 @@ namespace BellaNiaTel.Tests
             Assert.Equal(100, Vm.BtLoadProgBarVal);
         }
 
+        [Fact]
+        public void AFileThatEndsInsideABlockIsWrittenToItsLastByte()
+        {
+            var image = Image("EEPROM");
+            var file = image.Take(250).ToArray();                     // 7 blocks and 26 bytes
+            file[245] ^= 0xFF;
+            System.IO.File.WriteAllBytes(EepFile, file);
+
+            var shown = Tap("Write EEPROM");
+
+            Assert.Contains("label: EEPROM written: 815361 v", shown);
+            Assert.Equal(file.Concat(Enumerable.Repeat((byte)0xFF, 6)), Image("EEPROM"));
+        }
+
         [Theory]
         [InlineData("firmware", 1, -1, "Firmware not written (2049 bytes; the device takes up to 2048)")]
         [InlineData("EEPROM", 1, -1, "EEPROM not written (257 bytes; the device takes up to 256)")]
@@ -129,6 +143,73 @@ namespace BellaNiaTel.Tests
             _app.Reset();
             _device.Dispose();
             Directory.Delete(_dir, true);
+        }
+    }
+
+    /// <summary>
+    /// A bootloader whose memories start after block 0 (DeviceSim map boot815363, part 815363:
+    /// firmware 2048 bytes from byte 512 of a 2560-byte image, EEPROM 192 bytes from byte 64).
+    /// </summary>
+    [Collection("App")]
+    public class BootloadFromAStartBlockTests : IDisposable
+    {
+        private readonly AppFixture _app;
+        private readonly AppFixture.Device _device;
+        private readonly string _file = Path.Combine(Path.GetTempPath(), $"bnt-boot-{Guid.NewGuid():N}.bin");
+
+        public BootloadFromAStartBlockTests(AppFixture app)
+        {
+            _app = app;
+            _app.Reset();
+            _device = _app.Attach("boot815363");
+            _app.Connect();
+            _app.WaitForRoute("TopLevelPage");
+            _app.Run("tap Bootload");
+            _app.WaitForRoute("BootloadPg");
+            _app.Run("enter FirmwareFileEntry " + _file);
+            _app.Run("enter EepromFileEntry " + _file);
+        }
+
+        private byte[] Image(string what) => what == "firmware" ? _device.Sim.Firmware : _device.Sim.Eeprom;
+
+        private string Tap(string button)
+        {
+            _app.Run("tap " + button);
+            _app.WaitUntil(() => !_app.Host.Invoke(() => _app.Vm.ShowBTLoadProgBar), button);
+            return _app.Run("show");
+        }
+
+        [Theory]
+        [InlineData("firmware", 512, 2048)]
+        [InlineData("EEPROM", 64, 192)]
+        public void ReadingGivesTheImageFromTheStartBlock(string what, int start, int size)
+        {
+            Tap("Read " + what);
+
+            Assert.Equal(Image(what).Skip(start).Take(size), File.ReadAllBytes(_file));
+        }
+
+        [Theory]
+        [InlineData("firmware", 512)]
+        [InlineData("EEPROM", 64)]
+        public void WritingChangesTheImageFromTheStartBlockOnly(string what, int start)
+        {
+            var image = Image(what);
+            var file = image.Skip(start).ToArray();
+            file[40] ^= 0xFF;
+            File.WriteAllBytes(_file, file);
+
+            var shown = Tap("Write " + what);
+
+            Assert.Contains("written: 815363 v", shown);
+            Assert.Equal(image.Take(start).Concat(file), Image(what));
+        }
+
+        public void Dispose()
+        {
+            _app.Reset();
+            _device.Dispose();
+            File.Delete(_file);
         }
     }
 }

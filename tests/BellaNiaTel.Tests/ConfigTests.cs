@@ -102,6 +102,17 @@ namespace BellaNiaTel.Tests
         }
 
         [Fact]
+        public void AWriteThatFailsOnAValueGivesTheButtonsBack()
+        {
+            using var device = _app.Attach(TankMap);
+            ConnectAndOpen("Setup", "ConfigPage");
+            _app.Run("enter 40603 x");                  // not a slave ID
+            _app.Run("tap Write");
+            WaitForIdle();
+            Assert.Contains("button: Write [enabled]", _app.Run("show"));
+        }
+
+        [Fact]
         public void FactoryResetAsksAndWritesRegister604OnlyOnYes()
         {
             using var device = _app.Attach(TankMap);

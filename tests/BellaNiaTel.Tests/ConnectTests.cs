@@ -111,6 +111,9 @@ namespace BellaNiaTel.Tests
             _app.Run("tap Disconnect");
             _app.WaitForRoute("ConnectDlg");
 
+            var exceptions = _app.Host.Exceptions.Count;
+            _app.Run("enter SIDEntry x");                // not an ID: nothing is sent
+            _app.Run("tap Set SID");
             _app.Run("enter SIDEntry 9");
             _app.Run("tap Set SID");
             _app.WaitUntil(() => device.Sim.SlaveID == 9, "the device's new slave ID");
@@ -120,6 +123,7 @@ namespace BellaNiaTel.Tests
             ConnectWithSID(9);
             _app.WaitForRoute("TopLevelPage");
             Assert.Contains("label: 812001", _app.Run("show"));
+            Assert.Equal(exceptions, _app.Host.Exceptions.Count);
         }
 
         [Fact]
@@ -179,19 +183,47 @@ namespace BellaNiaTel.Tests
             Assert.Equal(("Pump", "1"), OnUi(vm => (vm.IndData[0].Name, vm.IndData[0].Value)));
         }
 
-        [Fact]
-        public void ConnectWithNoDeviceShowsFailedToConnect()
+        [Theory]
+        [InlineData("1")]
+        [InlineData("x")]
+        public void ConnectWithNoDeviceShowsFailedToConnect(string sid)
         {
             using var line = new PtyLine();
             _app.Host.Preferences.Set("LastCommPort", line.AppPort);
             OpenDialog();
             var from = _app.Host.Dialogs.Count;
-            ConnectWithSID(1);
+            _app.Run($"enter SIDEntry {sid}");
+            _app.Run("tap Connect");
+            _app.WaitUntil(() => !OnUi(vm => vm.ConnectingToDev), "the connect attempt");
             var alert = _app.WaitForAlert("Failed To Connect", from);
             Assert.Equal("Could not read from Device", alert.Message);
             Assert.EndsWith("ConnectDlg", _app.Route);
             Assert.False(OnUi(vm => vm.Connected));
             Assert.Contains("button: Connect [enabled]", _app.Run("show"));
+        }
+
+        [Fact]
+        public void AnXmlWarningFailsItsOwnConnectOnly()
+        {
+            using var device = _app.Attach(TankMap);
+            var modd = Path.Combine(AppContext.BaseDirectory, "XMLs", "tank812001.xml");
+            var text = File.ReadAllText(modd);
+            try
+            {
+                File.WriteAllText(modd, text.Replace("<settings>", "<settings>stray text"));
+                OpenDialog();
+                var from = _app.Host.Dialogs.Count;
+                ConnectWithSID(TankSID);
+                _app.WaitForAlert("Failed To Connect", from);
+            }
+            finally
+            {
+                File.WriteAllText(modd, text);
+            }
+            _app.Reset();
+            OpenDialog();
+            ConnectWithSID(TankSID);
+            _app.WaitForRoute("TopLevelPage");
         }
 
         [Fact]

@@ -1,3 +1,6 @@
+using System.Collections.Concurrent;
+using System.Collections.Specialized;
+using System.Globalization;
 using Microsoft.Maui.Controls;
 using Telerik.Maui.Controls.Compatibility.Chart;
 using Xunit;
@@ -77,24 +80,68 @@ namespace BellaNiaTel.Tests
             _app.WaitForRoute("TopLevelPage");
         }
 
-        [Fact]
-        public void PollOnceAddsOnePointToTheGraph()
+        /// <summary>The level series has the display format "decimal:1"; a comma-decimal culture must not change its points.</summary>
+        [Theory]
+        [InlineData("en-US")]
+        [InlineData("de-DE")]
+        public void PollOnceAddsOnePointToTheGraph(string culture)
         {
             using var device = OpenDemo("demograph", "DemoPage");
             WaitForChart("level");
             Assert.Empty(Points());
             var level = device.Sim.GetRegister(100).Value;
-
-            _app.Run("tap Poll once");
-            _app.WaitUntil(() => Points().Count == 1, "one point");
-            Assert.Equal(level / 10.0, Points()[0], 3);
-            _app.Run("tap Poll once");
-            _app.WaitUntil(() => Points().Count == 2, "a second point");
-            Assert.Equal((level + 1) / 10.0, Points()[1], 3);
+            var uiCulture = _app.Host.Invoke(() => CultureInfo.CurrentCulture);
+            _app.Host.Invoke(() => CultureInfo.CurrentCulture = new CultureInfo(culture));
+            try
+            {
+                _app.Run("tap Poll once");
+                _app.WaitUntil(() => Points().Count == 1, "one point");
+                Assert.Equal(level / 10.0, Points()[0], 3);
+                _app.Run("tap Poll once");
+                _app.WaitUntil(() => Points().Count == 2, "a second point");
+                Assert.Equal((level + 1) / 10.0, Points()[1], 3);
+            }
+            finally
+            {
+                _app.Host.Invoke(() => CultureInfo.CurrentCulture = uiCulture);
+            }
 
             var shown = _app.Run("show");
             Assert.Contains("label: Last: Level (%)", shown);
             Assert.Contains("list PointsList: 2 items", shown);
+        }
+
+        [Fact]
+        public void PollingGoesOnAfterACycleFails()
+        {
+            // A measure mode without a name (register 101) fails the graph's "@series" lookup in each cycle.
+            using var device = OpenDemo("tank812001", "TableGraphDemoPage", 7);
+            WaitForChart("level");
+            device.Sim.SetRegister(101, 5);
+            _app.Run("tap Start");
+            _app.WaitUntil(() => Points().Count >= 2, "a second cycle");
+            _app.Run("tap Stop");
+        }
+
+        [Fact]
+        public void PollingChangesTheTableOnTheUIThreadOnly()
+        {
+            using var device = OpenDemo("demotable", "TableDemoPage");
+            var offUiThread = new ConcurrentQueue<bool>();
+            NotifyCollectionChangedEventHandler record = (sender, e) => offUiThread.Enqueue(Application.Current.Dispatcher.IsDispatchRequired);
+            var vm = _app.Vm;
+            _app.Host.Invoke(() => vm.TableData.CollectionChanged += record);
+            try
+            {
+                _app.Run("tap Start");
+                _app.WaitUntil(() => offUiThread.Count >= 6, "two polled tables");
+                _app.Run("tap Stop");
+            }
+            finally
+            {
+                _app.Host.Invoke(() => vm.TableData.CollectionChanged -= record);
+            }
+            Assert.DoesNotContain(true, offUiThread);
         }
 
         [Fact]
@@ -227,6 +274,22 @@ namespace BellaNiaTel.Tests
             _app.Run("tap Read");
             WaitForShown("entry Setpoint: 1234");
             Assert.Contains("entry Runtime: 70000", _app.Run("show"));
+        }
+
+        [Fact]
+        public void TheReadWritePageIsGoneAfterDisconnectingItsDevice()
+        {
+            using (OpenDemo("demorw", "ReadWriteDemoPg"))
+            {
+                WaitForShown("entry Setpoint: 1450");
+                _app.Reset();
+            }
+            using var device = _app.Attach("boot815361");
+            _app.Connect();
+            _app.WaitForRoute("TopLevelPage");
+            _app.Run("tap Demo");                       // the boot device has no demo
+            _app.Run("tap Bootload");
+            _app.WaitUntil(() => _app.Route == "//MainPage/TopLevelPage/BootloadPg", "the bootloader page over the top-level page");
         }
     }
 }
