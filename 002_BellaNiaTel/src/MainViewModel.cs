@@ -2873,6 +2873,11 @@ namespace BellaNiaTel
                 var tmpList = new List<ModbusRegItem>();
                 for (int i = 0; i < RWPageModbusList.Count; i++)
                 {
+                    // An item the device did not answer is left off the page.
+                    if (modData[i] == null)
+                    {
+                        continue;
+                    }
                     var NewItem = new ModbusRegItem();
                     NewItem.RegID = RWPageModbusList[i].Name;
                     if (RWPageModbusList[i].NumRegs == 1)

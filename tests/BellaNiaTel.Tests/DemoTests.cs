@@ -274,6 +274,12 @@ namespace BellaNiaTel.Tests
             _app.Run("tap Read");
             WaitForShown("entry Setpoint: 1234");
             Assert.Contains("entry Runtime: 70000", _app.Run("show"));
+
+            device.Sim.Stop();                          // no reply: no rows, and Read works again
+            var exceptions = _app.Host.Exceptions.Count;
+            _app.Run("tap Read");
+            _app.WaitUntil(() => OnVm(vm => vm.ShowReadButton && !vm.DoingReadWriteModbus && vm.RWPageModbusRegs.Count == 0), "the end of the read");
+            Assert.Equal(exceptions, _app.Host.Exceptions.Count);
         }
 
         [Fact]
