@@ -18,27 +18,36 @@ namespace BellaNiaTel.Tests
         public BootloadTests(AppFixture app)
         {
             _app = app;
-            _app.Reset();
-            _device = _app.Attach("boot815361");
-            _app.Connect();
-            _app.WaitForRoute("TopLevelPage");
-            _app.Run("tap Bootload");
-            _app.WaitForRoute("BootloadPg");
-            _app.Run("enter FirmwareFileEntry " + FwFile);
-            _app.Run("enter EepromFileEntry " + EepFile);
+            _device = OpenPage(app, "boot815361", FwFile, EepFile);
+        }
+
+        /// <summary>Connects to the device on the map, opens the bootloader page and types the two files.</summary>
+        internal static AppFixture.Device OpenPage(AppFixture app, string map, string fwFile, string eepFile)
+        {
+            app.Reset();
+            var device = app.Attach(map);
+            app.Connect();
+            app.WaitForRoute("TopLevelPage");
+            app.Run("tap Bootload");
+            app.WaitForRoute("BootloadPg");
+            app.Run("enter FirmwareFileEntry " + fwFile);
+            app.Run("enter EepromFileEntry " + eepFile);
+            return device;
+        }
+
+        /// <summary>Taps the page's button and waits until its transfer is over; returns the page as shown.</summary>
+        internal static string Tap(AppFixture app, string button)
+        {
+            app.Run("tap " + button);
+            app.WaitUntil(() => !app.Host.Invoke(() => app.Vm.ShowBTLoadProgBar), button);
+            return app.Run("show");
         }
 
         private string FwFile => Path.Combine(_dir, "fw.bin");
         private string EepFile => Path.Combine(_dir, "eep.bin");
         private BootLoadVM Vm => _app.Host.Invoke(() => (BootLoadVM)Shell.Current.CurrentPage.BindingContext);
 
-        /// <summary>Taps the page's button and waits until its transfer is over; returns the page as shown.</summary>
-        private string Tap(string button)
-        {
-            _app.Run("tap " + button);
-            _app.WaitUntil(() => !_app.Host.Invoke(() => _app.Vm.ShowBTLoadProgBar), button);
-            return _app.Run("show");
-        }
+        private string Tap(string button) => Tap(_app, button);
 
         private byte[] Image(string what) => what == "firmware" ? _device.Sim.Firmware : _device.Sim.Eeprom;
         private string File(string what) => what == "firmware" ? FwFile : EepFile;
@@ -160,24 +169,12 @@ namespace BellaNiaTel.Tests
         public BootloadFromAStartBlockTests(AppFixture app)
         {
             _app = app;
-            _app.Reset();
-            _device = _app.Attach("boot815363");
-            _app.Connect();
-            _app.WaitForRoute("TopLevelPage");
-            _app.Run("tap Bootload");
-            _app.WaitForRoute("BootloadPg");
-            _app.Run("enter FirmwareFileEntry " + _file);
-            _app.Run("enter EepromFileEntry " + _file);
+            _device = BootloadTests.OpenPage(app, "boot815363", _file, _file);
         }
 
         private byte[] Image(string what) => what == "firmware" ? _device.Sim.Firmware : _device.Sim.Eeprom;
 
-        private string Tap(string button)
-        {
-            _app.Run("tap " + button);
-            _app.WaitUntil(() => !_app.Host.Invoke(() => _app.Vm.ShowBTLoadProgBar), button);
-            return _app.Run("show");
-        }
+        private string Tap(string button) => BootloadTests.Tap(_app, button);
 
         [Theory]
         [InlineData("firmware", 512, 2048)]
