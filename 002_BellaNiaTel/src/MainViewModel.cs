@@ -882,7 +882,8 @@ namespace BellaNiaTel
         /// Opens the port, reads the device ID, and loads the matching description file and the
         /// device values. Returns "true" when everything loaded. Returns "suppress" when a legacy
         /// device was found and its page is already shown, so the caller shows no failure alert.
-        /// Returns "false" whenever an XML error has been reported, and "fail" otherwise.
+        /// Returns "false" whenever an XML error was reported during this attempt, and "fail"
+        /// otherwise.
         /// </summary>
         private async Task<string> TryToConnect(string userSID)
         {
@@ -1406,7 +1407,7 @@ namespace BellaNiaTel
                             }
                         }
                     }
-                    // A failed data-type or item pass stays a failure after the list is built.
+                    // A failed data-type pass stays a failure after the list is built.
                     retval = BuildAllParamsDisplayList(slaveID) && retval;
                 }
             });
