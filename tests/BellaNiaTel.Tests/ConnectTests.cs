@@ -13,7 +13,7 @@ namespace BellaNiaTel.Tests
     public class ConnectTests : IDisposable
     {
         private const string TankMap = "tank812001";
-        private const int TankSID = 7;
+        private const string TankSID = "7";
         private readonly AppFixture _app;
         private readonly string _userSID;
 
@@ -46,7 +46,7 @@ namespace BellaNiaTel.Tests
         }
 
         /// <summary>In the dialog: types the slave ID and connects; waits until the attempt is over.</summary>
-        private void ConnectWithSID(int sid)
+        private void ConnectWithSID(string sid)
         {
             _app.Run($"enter SIDEntry {sid}");
             _app.Run("tap Connect");
@@ -96,7 +96,7 @@ namespace BellaNiaTel.Tests
             using var device = _app.Attach(TankMap, new SlaveOptions { ReportId = reportId });
             OpenDialog();
             _app.Run("enter SIDEntry 99");
-            Assert.Equal(TankSID.ToString(), FindSID());
+            Assert.Equal(TankSID, FindSID());
             Assert.Contains($"entry SIDEntry: {TankSID}", _app.Run("show"));
         }
 
@@ -120,7 +120,7 @@ namespace BellaNiaTel.Tests
             _app.Run("enter SIDEntry 1");
             Assert.Equal("9", FindSID());
 
-            ConnectWithSID(9);
+            ConnectWithSID("9");
             _app.WaitForRoute("TopLevelPage");
             Assert.Contains("label: 812001", _app.Run("show"));
             Assert.Equal(exceptions, _app.Host.Exceptions.Count);
@@ -192,9 +192,7 @@ namespace BellaNiaTel.Tests
             _app.Host.Preferences.Set("LastCommPort", line.AppPort);
             OpenDialog();
             var from = _app.Host.Dialogs.Count;
-            _app.Run($"enter SIDEntry {sid}");
-            _app.Run("tap Connect");
-            _app.WaitUntil(() => !OnUi(vm => vm.ConnectingToDev), "the connect attempt");
+            ConnectWithSID(sid);
             var alert = _app.WaitForAlert("Failed To Connect", from);
             Assert.Equal("Could not read from Device", alert.Message);
             Assert.EndsWith("ConnectDlg", _app.Route);
@@ -232,7 +230,7 @@ namespace BellaNiaTel.Tests
             using var device = _app.Attach("legacy");
             OpenDialog();
             var from = _app.Host.Dialogs.Count;
-            ConnectWithSID(1);
+            ConnectWithSID("1");
             _app.WaitForAlert("Found Legacy Device", from);
             _app.WaitForRoute("ModbusRegsPage");
 
