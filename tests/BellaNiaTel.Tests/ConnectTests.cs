@@ -248,7 +248,7 @@ namespace BellaNiaTel.Tests
 
             _app.Run("enter WriteVal 300");
             _app.Run("tap Write");
-            _app.WaitUntil(() => device.Sim.GetRegister(10) == 300, "the write");
+            _app.WaitUntil(() => device.Sim.GetRegister(10) == 300 && OnUi(vm => vm.ShowReadButton), "the write and its end");
 
             _app.Run("enter ReadStartEntry 10");
             _app.Run("enter ReadCountStepper 1");
