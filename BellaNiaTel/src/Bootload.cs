@@ -199,8 +199,6 @@ namespace BellaNiaTel
         private List<List<byte>> BannerBus_UniversalRead(Comms commsIfc, string commPort, string baudRate, Parity paritySel, ushort startblock, ushort endblock, ExtendedBannerBus.Commands theCommand )
         {
             List<List<byte>> rtn = new List<List<byte>>();
-            var dbg = string.Format("Starting at: {0}, Ending at: {1}", startblock, endblock);
-
             //These parameters are for the CommsLib device
             var source = new CancellationTokenSource(); //used for cancelling requests
             CancellationToken token = source.Token; //used for checking if cancellation was requested
@@ -218,7 +216,6 @@ namespace BellaNiaTel
             // startblock.
             do
             {
-                var test2 = string.Format("Reading block {0} from device", currentBlock);
                 ExtendedBannerBus busIfc = new ExtendedBannerBus(commsIfc, false);
                 //Prep the data
                 List<byte> dataToSend = new List<byte>(2);
@@ -269,14 +266,10 @@ namespace BellaNiaTel
             List<int> msDelays = new List<int> { 1500, 1500, 2000 };
             commsIfc.ConfigureCommsWEcho(Comms.TimeoutPolicy.PolicyNone, 0, commPort, Comms.ConnectionType.ConnectionUART, 10, int.Parse(baudRate), msDelays, paritySel, token, "", 0, singleWire);
 
-            var dbg = string.Format("Writing Starting at: {0}, Writing {1} blocks", StartAddress, buffer.Count());
-            int count = 0;
-
             List<bool> successes = new List<bool>();
 
             foreach (List<byte> block in buffer)
             {
-                var dbg2 = string.Format("Writing block: {0}", count);
                 List<byte> packet = new List<byte>(2 + CurrentBootloader.Blocksize);
                 packet.Add(Convert.ToByte(currentAddress & 0xff));
                 packet.Add(Convert.ToByte((currentAddress >> 8) & 0xff));
@@ -306,7 +299,6 @@ namespace BellaNiaTel
                 {
                     successes.Add(false);
                 }
-                count++;
                 // currentAddress is already advanced, so after block n of a count of 10 this shows
                 // n*10 percent.
                 var progBarVal = 100.0 * ((float)currentAddress - (float)StartAddress) / buffer.Count();
@@ -483,8 +475,6 @@ namespace BellaNiaTel
                     // FirmwareSize bytes from the first firmware block, MinFWAddress / Blocksize;
                     // a short read returns an empty list.
                     int numPacketsToReceive = CurrentBootloader.FirmwareSize / CurrentBootloader.Blocksize;
-                    var dbg1 = string.Format("Current Bootloader: {0}; FWSize: {1}, BlockSize: {2}", CurrentBootloader.PartNumber, CurrentBootloader.FirmwareSize, CurrentBootloader.Blocksize);
-                    var dbg2 =string.Format("Total blocks to read: {0}", numPacketsToReceive);
                     ClosedHEXBlocks = BannerBus_ReadHexBlocks(commsIfc,commPort, baudRate, paritySel, Convert.ToUInt16(CurrentBootloader.MinFWAddress / CurrentBootloader.Blocksize), Convert.ToUInt16((CurrentBootloader.MinFWAddress + CurrentBootloader.FirmwareSize) / CurrentBootloader.Blocksize));
 
                     if (ClosedHEXBlocks != null && ClosedHEXBlocks.Count == numPacketsToReceive)

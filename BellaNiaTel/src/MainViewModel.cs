@@ -2653,7 +2653,6 @@ namespace BellaNiaTel
             {
                 var cancelTokenSource = new CancellationTokenSource();
                 var cancelToken = cancelTokenSource.Token;
-                var singleWire = SingleWireChecked;
                 //Try Using GregBus
                 var slaveInfo = gregBus.ReadSlaveID();
                 if (slaveInfo != null)
@@ -2677,7 +2676,6 @@ namespace BellaNiaTel
                     modbusMsg.Payload.Add(2);
                     usedMessages.Clear();
                     usedMessages.Add(modbusMsg);
-                    var returnedModDatTotal = new List<long>();
                     for (byte i = 1; i < 247; i++)
                     {
                         modbusMsg.SlaveID = i;
@@ -2946,7 +2944,6 @@ namespace BellaNiaTel
                         await Task.Run(() =>
                         {
                             Utils.WriteModbus(_commsIfc, CommPort, BaudRate, Utils.StrToParity(ParitySelection), curItem.ModbusAddr - 40001, (byte)(curItem.NumRegs), SlaveIDVal, dataToWrite, SingleWireChecked);
-                            var outStr = $"Just Wrote {curItem.RegID} at modbus addr: {curItem.ModbusAddr}";
                         });
                         // Each item is written on its own, so the buffer starts empty for the next
                         // one.
@@ -3048,7 +3045,6 @@ namespace BellaNiaTel
                         {
                             if (!curItem.Name.ToLower().Contains("factory") || !curItem.Name.ToLower().Contains("reset"))
                             {
-                                dataBytes = null;
                                 dataBytes = GetDataBytesForWrite(curItem);
                                 while (IsPolling)
                                 {
@@ -3064,8 +3060,6 @@ namespace BellaNiaTel
                                 }
                                 else
                                 {
-                                    var valBytes = Utils.ConvByteListToStr(dataBytes);
-                                    var outStr = $"Wrote {curItem.Name} at Modbus Address {curItem.ModBusAddr}({curItem.NumRegs} regs) using SID {SlaveIDVal}.  Data: ({valBytes}); at {DateTime.Now.Second}:{DateTime.Now.Millisecond}";
                                     // ParityItem and BaudItem must both have been found above.
                                     // After every successful write, the local port settings are
                                     // taken from them so the next connection matches the device. A
@@ -3646,7 +3640,6 @@ namespace BellaNiaTel
                             //Only call Modbus to update LastPoint of selected series to save time;
                             if (curItem.ID.Equals(SelectedSeries))
                             {
-                                var str = $"Selected Series is: {SelectedSeries}";
                                 var addr = (int)(curItem.ModbusAddr);
                                 var modData = _modBusDev.ReadModbusHoldingRegs(SlaveIDVal, addr-40001, (byte)(curItem.BitLen/16));
                                 
@@ -3672,8 +3665,7 @@ namespace BellaNiaTel
                                     var curText = GetValueFromModbus(modData, dataType, curItem.DispFormat, curItem.ScaleFactor, curItem.BitPos, (byte)(curItem.NumRegs), out valueType);
                                     var curVal = double.TryParse(curText, NumberStyles.Float, CultureInfo.InvariantCulture, out double invVal) ? invVal : double.Parse(curText);
                                     var newPt = new DataPoint(0d, 0d, "");
-                                    var newTime = DateTime.Now;
-                                    newPt.TimeVal = newTime;
+                                    newPt.TimeVal = DateTime.Now;
                                     newPt.YValue = curVal;
                                     // ChartData is bound to the chart, so it is changed only
                                     // through the main thread; the point limit is checked there
@@ -3687,7 +3679,6 @@ namespace BellaNiaTel
                                         }
                                     });
                                     var lastNameTmp1 = "";
-                                    var lastUnits1 = "";
                                     var lastNameTmp2 = "";
                                     var lastUnits2 = "";
                                     //if variable name use dictionary to look up current name/units
@@ -3732,11 +3723,7 @@ namespace BellaNiaTel
                         ExeOnMainThread(TableData.Clear);
                         foreach (var curItem in TableListToPoll)
                         {
-                            string str = $"DevDataItem ID: {curItem.ID}, Name: {curItem.Name}, ModbusAddr: {curItem.ModbusAddr}";
-                            var startTmp12 = stopWatch.ElapsedMilliseconds;
                             var modData = _modBusDev.ReadModbusHoldingRegs(SlaveIDVal, (int)curItem.ModbusAddr - 40001, (byte)(curItem.BitLen / 16));
-                            var endTmp12 = stopWatch.ElapsedMilliseconds;
-                            var TimeToReadDataForTable = $"TimeToReadDataForTable: {endTmp12-startTmp12}ms";
                             if (modData != null)
                             {
                                 //Figure out datatype of returned value
@@ -3766,10 +3753,6 @@ namespace BellaNiaTel
                                     ExeOnMainThread(() => TableData.Add(newItem));
                                 }
                             }
-                            else
-                            {
-                                var str1 = $"Got null for modbus data in table";
-                            }
                         }
                         _usingModbus = false;
                     }
@@ -3783,10 +3766,7 @@ namespace BellaNiaTel
                             // element order by ReadDataFromDevice.
                             var curItem = IndData[i].Clone();
                             var returnedModDat = new List<byte>();
-                            var startTmp1 = stopWatch.ElapsedMilliseconds;
                             returnedModDat = _modBusDev.ReadModbusHoldingRegs(SlaveIDVal, (int)curIndItem.ModbusAddr - 40001, (byte)(curIndItem.BitLen / 16));
-                            var endTmp1 = stopWatch.ElapsedMilliseconds;
-                            var TimeToReadIndData = $"TimeToReadIndData: {endTmp1 - startTmp1}ms";
                             if (returnedModDat != null)
                             {
                                 var val = returnedModDat[3] * 256 + returnedModDat[4];
@@ -3805,10 +3785,6 @@ namespace BellaNiaTel
                                 curItem.FillColor = (!string.IsNullOrEmpty(colorName)) ? _brushes[colorName] : _brushes["Red"];
                                 tmpData.Add(curItem);
                             }
-                            else
-                            {
-                                var str1 = $"Got null for modbus data in Indicators";
-                            }
                             i++;
                         }
                         // When no indicator read succeeds, the previous states stay on screen.
@@ -3819,7 +3795,6 @@ namespace BellaNiaTel
                     }
                     var elapsedTime = stopWatch.ElapsedMilliseconds;
                     stopWatch.Stop();
-                    var outStr = $"TimeToGetPollingData: {elapsedTime}ms";
                     // Slow-cycle back-off: if one cycle took more than half the period, the period
                     // grows by one second and the timer restarts. For example, a 620 ms cycle at
                     // the default 1000 ms period exceeds 500 ms, so the period becomes 2000 ms.
@@ -3851,8 +3826,7 @@ namespace BellaNiaTel
             mySerialPort.StopBits = StopBits.One;
             mySerialPort.DataBits = 8;
             mySerialPort.Handshake = Handshake.None;
-            var succeeded = mySerialPort.RtsEnable = true;
-            string[] ports = SerialPort.GetPortNames();
+            mySerialPort.RtsEnable = true;
             mySerialPort.Open();
             var txBytes = new List<byte>()
             {
@@ -3870,7 +3844,6 @@ namespace BellaNiaTel
             for (int i = 0; i < 4; i++)
             {
                 bytesToRead = mySerialPort.BytesToRead;
-                var str = $"Bytes to read: {bytesToRead}";
                 Thread.Sleep(500);
             }
             mySerialPort.Close();

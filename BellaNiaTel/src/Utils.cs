@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;
-using System.Linq;
 using System.Threading;
 using CommsLibNetX;
 
@@ -64,12 +63,6 @@ namespace BellaNiaTel
             msg.Payload.Add((byte)(2 * numRegs));
             msg.Payload.AddRange(data);
             return msg.Send_NoOpenDispose(new List<IMessage> { msg });
-        }
-
-        /// <summary>Bytes as hex text, e.g. "01 2C".</summary>
-        public static string ConvByteListToStr(List<byte> data)
-        {
-            return data == null ? "" : string.Join(" ", data.Select(b => b.ToString("X2")));
         }
 
         /// <summary>Configures the port and builds a request: address then register count, each big-endian.</summary>
