@@ -14,7 +14,7 @@ namespace ObmeRa
    public class Device : IDeviceEx, IModbusIOLDevice
    {
       /// <summary>
-      /// Declared but not used by any method shown here.
+      /// Declared but not used.
       /// </summary>
       private static object CommsLock = new object();
       private const string _devName = "BellaNia_Generic_Device";
@@ -66,9 +66,7 @@ namespace ObmeRa
             _commsInterface.ConfigureCommsWEth(Comms.TimeoutPolicy.Strict, 0, commPort, connType, retries, baudRate, TimeoutSecs * 1000, parity, _token,
                                                ipAddr, ipPort);
             
-            // This local list shadows the _sendList field, so the field is never filled by this
-            // method.
-            List<IMessage> _sendList = new List<IMessage>();
+            List<IMessage> sendList = new List<IMessage>();
             ModbusProto proto = new ModbusProto(_commsInterface);
             proto.Start();
             proto.MessageFormat = PacketFormat.ASCII_Frame;
@@ -81,9 +79,9 @@ namespace ObmeRa
             proto.Payload.Add(0);
             proto.Payload.Add(2);
                
-            _sendList.Clear();
-            _sendList.Add(proto);
-            bool res = proto.Send_NoOpenDispose(_sendList);
+            sendList.Clear();
+            sendList.Add(proto);
+            bool res = proto.Send_NoOpenDispose(sendList);
             if(res)
             {
                // Byte 2 of the reply is taken as the byte count of a function-3 response; two
@@ -136,7 +134,7 @@ namespace ObmeRa
       public List<byte> ReadModbusHoldingRegs(int slaveID, int startAddr, byte numRegs)
       {
          ModbusProto proto = new ModbusProto(_commsInterface);
-         List<IMessage> _sendList = new List<IMessage>();
+         List<IMessage> sendList = new List<IMessage>();
 
          proto.MessageFormat = PacketFormat.ASCII_Frame;
          proto.SlaveID = (byte)slaveID;
@@ -153,10 +151,10 @@ namespace ObmeRa
          proto.Payload.Add(0);
          proto.Payload.Add(numRegs);
 
-         _sendList.Add(proto);
+         sendList.Add(proto);
          // The send result is ignored; the caller gets RXMessageBin as the Send call left it and
          // must judge the reply itself.
-         bool res = proto.Send_NoOpenDispose(_sendList);
+         proto.Send_NoOpenDispose(sendList);
 
          return proto.RXMessageBin;
       } // ReadModbusHoldingRegs(int slaveID, int startAddr, byte numRegs)
@@ -170,7 +168,7 @@ namespace ObmeRa
       {
          string result = "Failed";
          ModbusProto proto = new ModbusProto(_commsInterface);
-         List<IMessage> _sendList = new List<IMessage>();
+         List<IMessage> sendList = new List<IMessage>();
 
          proto.MessageFormat = PacketFormat.ASCII_Frame;
          proto.SlaveID = (byte)slaveID;
@@ -191,8 +189,8 @@ namespace ObmeRa
             proto.Payload.Add(val);
          }
 
-         _sendList.Add(proto);
-         if (proto.Send_NoOpenDispose(_sendList))
+         sendList.Add(proto);
+         if (proto.Send_NoOpenDispose(sendList))
          {
             result = "Success";
          }
@@ -204,7 +202,7 @@ namespace ObmeRa
       {
          string result = "Failed";
          ModbusProto proto = new ModbusProto(_commsInterface);
-         List<IMessage> _sendList = new List<IMessage>();
+         List<IMessage> sendList = new List<IMessage>();
 
          proto.MessageFormat = PacketFormat.ASCII_Frame;
          proto.SlaveID = (byte)slaveID;
@@ -225,8 +223,8 @@ namespace ObmeRa
          // what Send_NoOpenDispose reports for the transmit.
          proto.ExpectsResponse = false;
 
-         _sendList.Add(proto);
-         if (proto.Send_NoOpenDispose(_sendList))
+         sendList.Add(proto);
+         if (proto.Send_NoOpenDispose(sendList))
          {
             result = "Success";
          }
