@@ -244,7 +244,7 @@ namespace BellaNiaTel
                 currentBlock++;
                 // Progress as a percentage of the range, e.g. start 4, end 14, after the 5th block
                 // gives 50.
-                var progBarVal = 100.0 * ((float)currentBlock - (float)startblock) / ((float)endblock - (float)startblock);
+                var progBarVal = 100.0 * (currentBlock - startblock) / (endblock - startblock);
                 bootLoadVM.UpdateBtLoadProgBar((int)progBarVal);
             } while (currentBlock < endblock);
 
@@ -291,7 +291,7 @@ namespace BellaNiaTel
                 //Check the response, only the length of the return data is needed
 
                 if (commandSentOK && busIfc.TXStatus == Comms.Errors.ERR_NONE && busIfc.RXStatus == Comms.Errors.ERR_NONE &&
-                    busIfc.RXDataLength == Convert.ToUInt16(1))
+                    busIfc.RXDataLength == 1)
                 {
                     successes.Add(true);
                 }
@@ -301,7 +301,7 @@ namespace BellaNiaTel
                 }
                 // currentAddress is already advanced, so after block n of a count of 10 this shows
                 // n*10 percent.
-                var progBarVal = 100.0 * ((float)currentAddress - (float)StartAddress) / buffer.Count();
+                var progBarVal = 100.0 * (currentAddress - StartAddress) / buffer.Count();
                 bootLoadVM.UpdateBtLoadProgBar((int)progBarVal);
             }
             //Any failed block fails the whole write

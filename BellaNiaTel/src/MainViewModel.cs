@@ -1161,7 +1161,7 @@ namespace BellaNiaTel
                                 curItem.Endian = dataItem.Endian == null ? "big" : dataItem.Endian;
                                 curItem.MaxVal = dataItem.MaxVal == null ? double.MaxValue : (double)dataItem.MaxVal;
                                 curItem.MinVal = dataItem.MinVal == null ? double.MinValue : (double)dataItem.MinVal;
-                                curItem.ScaleFactor = (double)dataItem.Scale;
+                                curItem.ScaleFactor = dataItem.Scale;
                                 curItem.BitLen = dataItem.Bitlength == null ? 0 : (int)dataItem.Bitlength;
                                 curItem.BitPos = dataItem.Bitposition == null ? -1 : (int)dataItem.Bitposition;
                                 curItem.DispFormat = dataItem.Format == null ? "" : dataItem.Format.ToString();
@@ -1348,7 +1348,7 @@ namespace BellaNiaTel
                                     _usingModbus = false;
                                     var val = returnedModDat[3] * 256 + returnedModDat[4];
                                     curItem.Value = val.ToString();
-                                    var numStates = (int)element.Inputs[0].Numstates;
+                                    var numStates = element.Inputs[0].Numstates;
                                     // States are "value:colour" pairs separated by ';', e.g.
                                     // "0:Red;1:Green". Colour names must be keys of _brushes (Red,
                                     // Yellow, Green). A value that matches no state shows Red.
@@ -1622,7 +1622,7 @@ namespace BellaNiaTel
                                 }
                             }
                             newDispRow.GroupName = grpName;
-                            newDispRow.NumRegs = (byte)(curItem.NumRegs);
+                            newDispRow.NumRegs = curItem.NumRegs;
                             curModbusReg = (int)(curItem.ModbusAddr);
                             newDispRow.ModBusAddr = (curModbusReg).ToString();
                             var numRegs = newDispRow.NumRegs;
@@ -1711,7 +1711,7 @@ namespace BellaNiaTel
                                             // Stored values are cut to their low 8 bits, e.g. 258
                                             // becomes 2, so single values above 255 do not survive
                                             // the combo editor.
-                                            dispValues.Add(singleVal.Key, (int)(byte)singleVal.Value);
+                                            dispValues.Add(singleVal.Key, (byte)singleVal.Value);
                                             dispStrings.Add(singleVal.Key);
                                             singCount++;
                                         }
@@ -1747,7 +1747,7 @@ namespace BellaNiaTel
                                                 selectedVal = singleVal.Name;
                                                 selectedValidx = singCount;
                                             }
-                                            dispValues.Add(singleVal.Name, (int)(byte)curSingleVal);
+                                            dispValues.Add(singleVal.Name, (byte)curSingleVal);
                                             dispStrings.Add(singleVal.Name);
                                             singCount++;
                                         }
@@ -1912,25 +1912,25 @@ namespace BellaNiaTel
                 if (numRegs == 1)
                 {
                     // Bytes 0x01, 0x2C give 300.
-                    retVal = (UInt16)((uint)(modbusData[3]) * 256 + (uint)(modbusData[4]));
+                    retVal = modbusData[3] * 256 + modbusData[4];
                 }
                 else if (numRegs == 2)
                 {
                     var numH = modbusData[3] * 256 + modbusData[4];
                     var numL = modbusData[5] * 256 + modbusData[6];
 
-                    retVal = (UInt32)((uint)numH * 65536 + (uint)numL);
+                    retVal = (uint)numH * 65536 + (uint)numL;
                 }
                 else if (numRegs == 4)
                 {
-                    Int64 numH = (Int64)((Int64)(modbusData[3]) * 256 + (Int64)modbusData[4]);
-                    var numL = (Int64)((Int64)(modbusData[5]) * 256 + (Int64)modbusData[6]);
-                    var numH1 = (Int64)((Int64)(modbusData[7]) * 256 + (Int64)modbusData[8]);
-                    var numL1 = (Int64)((Int64)(modbusData[9]) * 256 + (Int64)modbusData[10]);
+                    var numH = modbusData[3] * 256 + modbusData[4];
+                    var numL = modbusData[5] * 256 + modbusData[6];
+                    var numH1 = modbusData[7] * 256 + modbusData[8];
+                    var numL1 = modbusData[9] * 256 + modbusData[10];
 
                     // Four registers are combined high word first. The UInt64 result is stored in
                     // a double, which holds whole numbers exactly only up to 2^53.
-                    retVal = (UInt64)((UInt64)numH * 65536 * 65536 * 65536 + (UInt64)numL * 65536 * 65536 + (UInt64)numH1 * 65536 + (UInt64)numL1);
+                    retVal = (UInt64)numH * 65536 * 65536 * 65536 + (UInt64)numL * 65536 * 65536 + (UInt64)numH1 * 65536 + (UInt64)numL1;
                 }
                 
                 valueType = "unsignedint";
@@ -2084,7 +2084,7 @@ namespace BellaNiaTel
                 foreach (var recordItem in curType.RecordItems)
                 {
                     var newRecordItem = new RecordItem();
-                    newRecordItem.BitOffset = (int)recordItem.BitOffset;
+                    newRecordItem.BitOffset = recordItem.BitOffset;
                     newRecordItem.DataTypeRef = recordItem.DatatypeRef.DatatypeId;
                     newDataType.RecordItems.Add(newRecordItem);
                 }
@@ -2164,7 +2164,7 @@ namespace BellaNiaTel
                                     {
                                         selectedVal = singleVal.Text;
                                     }
-                                    dispValues.Add(singleVal.Text, (int)(byte)singleVal.Val);
+                                    dispValues.Add(singleVal.Text, (byte)singleVal.Val);
                                     dispStrings.Add(singleVal.Text);
                                 }
                                 curItem.SingleValuesDict = dispValues;
@@ -2203,7 +2203,7 @@ namespace BellaNiaTel
                             var dispStrings = new List<string>();
                             foreach (var singleVal in devHeaderItem.Singlevalues)
                             {
-                                dispValues.Add(singleVal.Text, (int)(byte)singleVal.Val);
+                                dispValues.Add(singleVal.Text, (byte)singleVal.Val);
                                 dispStrings.Add(singleVal.Text);
                             }
                             curItem.SingleValuesDict = dispValues;
@@ -2866,7 +2866,7 @@ namespace BellaNiaTel
                 {
                     foreach (var curItem in RWPageModbusList)
                     {
-                        modData.Add(Utils.ReadModbus(_commsIfc, CommPort, BaudRate, Utils.StrToParity(ParitySelection), curItem.ModbusAddr - 40001, (byte)(curItem.NumRegs), SlaveIDVal, SingleWireChecked));
+                        modData.Add(Utils.ReadModbus(_commsIfc, CommPort, BaudRate, Utils.StrToParity(ParitySelection), curItem.ModbusAddr - 40001, curItem.NumRegs, SlaveIDVal, SingleWireChecked));
                     }
                 });
                 var tmpList = new List<ModbusRegItem>();
@@ -2943,7 +2943,7 @@ namespace BellaNiaTel
                         //Write here so we can do an RW page w/ an indicator too.
                         await Task.Run(() =>
                         {
-                            Utils.WriteModbus(_commsIfc, CommPort, BaudRate, Utils.StrToParity(ParitySelection), curItem.ModbusAddr - 40001, (byte)(curItem.NumRegs), SlaveIDVal, dataToWrite, SingleWireChecked);
+                            Utils.WriteModbus(_commsIfc, CommPort, BaudRate, Utils.StrToParity(ParitySelection), curItem.ModbusAddr - 40001, curItem.NumRegs, SlaveIDVal, dataToWrite, SingleWireChecked);
                         });
                         // Each item is written on its own, so the buffer starts empty for the next
                         // one.
@@ -3575,7 +3575,7 @@ namespace BellaNiaTel
 
             for (int pos = 0; pos < buf.Length; pos++)
             {
-                crc ^= (ushort)buf[pos];          // XOR byte into least sig. byte of crc
+                crc ^= buf[pos];          // XOR byte into least sig. byte of crc
 
                 for (int i = 8; i != 0; i--)
                 {    // Loop over each bit
@@ -3601,13 +3601,13 @@ namespace BellaNiaTel
             _rawDev = new ObmeRa.Device(_commsIfc);
             _theDevice = _rawDev;
             _modBusDev = _rawDev;
-            var singleWire = (SingleWireChecked == true) ? true : false;
-            string connSucceeded = await _theDevice.ConnectAsync((byte)0, Utils.StrToParity(ParitySelection), (byte)1, baudRateVal, 1, "Serial", commPort, "", 0, slaveID, singleWire, "", null);
+            var singleWire = SingleWireChecked;
+            string connSucceeded = await _theDevice.ConnectAsync(0, Utils.StrToParity(ParitySelection), 1, baudRateVal, 1, "Serial", commPort, "", 0, slaveID, singleWire, "", null);
             if (!connSucceeded.Contains("Failed"))
             {
                     var cancelTokenSource = new CancellationTokenSource();
                     var cancelToken = cancelTokenSource.Token;
-                    _commsIfc.ConfigureCommsWEcho(Comms.TimeoutPolicy.NoTimeout, 0, commPort, Comms.ConnectionType.Serial, (byte)1, baudRateVal, new List<int> { 1000 }, paritySel, cancelToken, "", 0, SingleWireChecked);
+                    _commsIfc.ConfigureCommsWEcho(Comms.TimeoutPolicy.NoTimeout, 0, commPort, Comms.ConnectionType.Serial, 1, baudRateVal, new List<int> { 1000 }, paritySel, cancelToken, "", 0, SingleWireChecked);
                     retVal = true;
             }
             return retVal;
@@ -3662,7 +3662,7 @@ namespace BellaNiaTel
                                     resultListByAddr.Add((uint)addr, modData);
                                     // A decimal display format gives invariant text (FormatValue); other
                                     // values come in the current culture.
-                                    var curText = GetValueFromModbus(modData, dataType, curItem.DispFormat, curItem.ScaleFactor, curItem.BitPos, (byte)(curItem.NumRegs), out valueType);
+                                    var curText = GetValueFromModbus(modData, dataType, curItem.DispFormat, curItem.ScaleFactor, curItem.BitPos, curItem.NumRegs, out valueType);
                                     var curVal = double.TryParse(curText, NumberStyles.Float, CultureInfo.InvariantCulture, out double invVal) ? invVal : double.Parse(curText);
                                     var newPt = new DataPoint(0d, 0d, "");
                                     newPt.TimeVal = DateTime.Now;
@@ -3745,7 +3745,7 @@ namespace BellaNiaTel
                                 if (!dataType.Equals("NotFound"))
                                 {
                                     var valueType = "";
-                                    var val = GetValueFromModbus(modData, dataType, curItem.DispFormat, curItem.ScaleFactor, curItem.BitPos, (byte)(curItem.NumRegs), out valueType);
+                                    var val = GetValueFromModbus(modData, dataType, curItem.DispFormat, curItem.ScaleFactor, curItem.BitPos, curItem.NumRegs, out valueType);
                                     var newItem = new TableDataRow();
                                     newItem.CurTime = DateTime.Now;
                                     newItem.Name = curItem.Name;
