@@ -252,14 +252,14 @@ namespace BellaNiaTel
         }
 
         /// <summary>
-        /// Writes each buffer block to consecutive block numbers starting at StartAddress; every
+        /// Writes each buffer block to consecutive block numbers starting at startBlock; every
         /// block is sent even after a failure, and the result is true only if every block got a
         /// 1-byte reply.
         /// </summary>
-        private bool BannerBus_UniversalWrite(Comms commsIfc, string commPort, string baudRate, Parity paritySel, List<List<byte>> buffer, ExtendedBannerBus.Commands theCommand, ushort StartAddress)
+        private bool BannerBus_UniversalWrite(Comms commsIfc, string commPort, string baudRate, Parity paritySel, List<List<byte>> buffer, ExtendedBannerBus.Commands theCommand, ushort startBlock)
         {
             bool rtn = true; //Set to true - so that any failure causes a change in return
-            ushort currentAddress = StartAddress;
+            ushort currentBlock = startBlock;
             bool singleWire = theViewModel.SingleWireChecked;
             var source = new CancellationTokenSource(); //used for cancelling requests
             CancellationToken token = source.Token; //used for checking if cancellation was requested
@@ -271,8 +271,8 @@ namespace BellaNiaTel
             foreach (List<byte> block in buffer)
             {
                 List<byte> packet = new List<byte>(2 + CurrentBootloader.Blocksize);
-                packet.Add(Convert.ToByte(currentAddress & 0xff));
-                packet.Add(Convert.ToByte((currentAddress >> 8) & 0xff));
+                packet.Add(Convert.ToByte(currentBlock & 0xff));
+                packet.Add(Convert.ToByte((currentBlock >> 8) & 0xff));
                 packet.AddRange(block);
 
                 ExtendedBannerBus busIfc = new ExtendedBannerBus(commsIfc, false);
@@ -280,7 +280,7 @@ namespace BellaNiaTel
                 busIfc.TXCommandEnum = (byte)theCommand;
                 busIfc.TXData = packet;
                 //Prep the address for the next block
-                if (currentAddress != 0xFFFF) { currentAddress++; }
+                if (currentBlock != 0xFFFF) { currentBlock++; }
                 else
                 {
                     throw new ArgumentOutOfRangeException("Writing to an invalid boot address.");
@@ -299,9 +299,9 @@ namespace BellaNiaTel
                 {
                     successes.Add(false);
                 }
-                // currentAddress is already advanced, so after block n of a count of 10 this shows
+                // currentBlock is already advanced, so after block n of a count of 10 this shows
                 // n*10 percent.
-                var progBarVal = 100.0 * (currentAddress - StartAddress) / buffer.Count();
+                var progBarVal = 100.0 * (currentBlock - startBlock) / buffer.Count();
                 bootLoadVM.UpdateBtLoadProgBar((int)progBarVal);
             }
             //Any failed block fails the whole write
@@ -320,7 +320,7 @@ namespace BellaNiaTel
         /// Splits the first fileSize bytes into blocks; a trailing partial block, and any part past
         /// the end of buffer, is padded with 0xFF.
         /// </summary>
-        private void BannerBus_BreakupBinaryFile(List<byte> buffer, int fileSize, ref List<List<byte>> eeprom)
+        private void BannerBus_BreakupBinaryFile(List<byte> buffer, int fileSize, ref List<List<byte>> blocks)
         {
             for (int iter = 0; iter < (fileSize + CurrentBootloader.Blocksize - 1) / CurrentBootloader.Blocksize; iter++)
             {
@@ -332,7 +332,7 @@ namespace BellaNiaTel
                 {
                     currentBlock.AddRange(Enumerable.Repeat<byte>(0xff, CurrentBootloader.Blocksize - currentBlock.Count));
                 }
-                eeprom.Add(currentBlock);
+                blocks.Add(currentBlock);
             }
         }
 
@@ -369,12 +369,12 @@ namespace BellaNiaTel
                     int blockSize = CurrentBootloader.Blocksize;
 
                     //Then read the required blocks for the Version Number and Part Number
-                    List<List<byte>> ClosedEEPROMBlocks = BannerBus_ReadEEPROMBlocks(commsIfc, commPort, baudRate, paritySel, Convert.ToUInt16(block) );
+                    List<List<byte>> eepromBlocks = BannerBus_ReadEEPROMBlocks(commsIfc, commPort, baudRate, paritySel, Convert.ToUInt16(block) );
                     List<byte> foundBytes = new List<byte>();
 
-                    if (ClosedEEPROMBlocks != null && ClosedEEPROMBlocks.Count >= 1 && ClosedEEPROMBlocks[0].Count == blockSize)
+                    if (eepromBlocks != null && eepromBlocks.Count >= 1 && eepromBlocks[0].Count == blockSize)
                     {
-                        NumberAndVersion = EEPartNumberAndVersion(index, CurrentBootloader.EEPROMVersionFormat, ClosedEEPROMBlocks[0],false, CurrentBootloader.EEPROMPartNumberBytes, CurrentBootloader.IsFrameworkSoftware);
+                        NumberAndVersion = EEPartNumberAndVersion(index, CurrentBootloader.EEPROMVersionFormat, eepromBlocks[0],false, CurrentBootloader.EEPROMPartNumberBytes, CurrentBootloader.IsFrameworkSoftware);
                         rtnVal = true;
                     }
                 }
@@ -409,12 +409,12 @@ namespace BellaNiaTel
                     int blockSize = CurrentBootloader.Blocksize;
 
                     //Then read the required blocks for the Version Number and Part Number
-                    List<List<byte>> ClosedEEPROMBlocks = BannerBus_ReadHexBlocks(commsIfc, commPort, baudRate, paritySel, Convert.ToUInt16(block));
+                    List<List<byte>> hexBlocks = BannerBus_ReadHexBlocks(commsIfc, commPort, baudRate, paritySel, Convert.ToUInt16(block));
 
-                    if (ClosedEEPROMBlocks != null && ClosedEEPROMBlocks.Count >= 1 && ClosedEEPROMBlocks[0].Count == blockSize)
+                    if (hexBlocks != null && hexBlocks.Count >= 1 && hexBlocks[0].Count == blockSize)
                     {
                         rtnVal = true;
-                        versionString = PartNumberAndVersion(index, CurrentBootloader.HexVersionFormat, ClosedEEPROMBlocks[0], true);
+                        versionString = PartNumberAndVersion(index, CurrentBootloader.HexVersionFormat, hexBlocks[0], true);
                     }
                 }
 
@@ -471,15 +471,15 @@ namespace BellaNiaTel
                 {
 
                     //Then blast the read commands for the HEX file
-                    List<List<byte>> ClosedHEXBlocks = new List<List<byte>>();
+                    List<List<byte>> hexBlocks = new List<List<byte>>();
                     // FirmwareSize bytes from the first firmware block, MinFWAddress / Blocksize;
                     // a short read returns an empty list.
                     int numPacketsToReceive = CurrentBootloader.FirmwareSize / CurrentBootloader.Blocksize;
-                    ClosedHEXBlocks = BannerBus_ReadHexBlocks(commsIfc,commPort, baudRate, paritySel, Convert.ToUInt16(CurrentBootloader.MinFWAddress / CurrentBootloader.Blocksize), Convert.ToUInt16((CurrentBootloader.MinFWAddress + CurrentBootloader.FirmwareSize) / CurrentBootloader.Blocksize));
+                    hexBlocks = BannerBus_ReadHexBlocks(commsIfc,commPort, baudRate, paritySel, Convert.ToUInt16(CurrentBootloader.MinFWAddress / CurrentBootloader.Blocksize), Convert.ToUInt16((CurrentBootloader.MinFWAddress + CurrentBootloader.FirmwareSize) / CurrentBootloader.Blocksize));
 
-                    if (ClosedHEXBlocks != null && ClosedHEXBlocks.Count == numPacketsToReceive)
+                    if (hexBlocks != null && hexBlocks.Count == numPacketsToReceive)
                     {
-                        foreach (List<byte> Block in ClosedHEXBlocks)
+                        foreach (List<byte> Block in hexBlocks)
                         {
                             rtnArray.AddRange(Block);
                         }
@@ -490,9 +490,9 @@ namespace BellaNiaTel
             return rtnArray;
         }
 
-        public bool BannerBus_ReadEntireEEPROM(Comms commsIfc, string commPort, string baudRate, Parity paritySel, out List<byte> hexfile, bool autoBoot = true)
+        public bool BannerBus_ReadEntireEEPROM(Comms commsIfc, string commPort, string baudRate, Parity paritySel, out List<byte> eeprom, bool autoBoot = true)
         {
-            hexfile = new List<byte>();
+            eeprom = new List<byte>();
             bool rtn = false;
             bool retVal = false;
             if (autoBoot == true)
@@ -513,16 +513,16 @@ namespace BellaNiaTel
                 {
 
                     //Then blast the read commands for the EEPROM
-                    List<List<byte>> ClosedEEPROMBlocks = new List<List<byte>>();
+                    List<List<byte>> eepromBlocks = new List<List<byte>>();
                     // Same rule as the firmware read: EEPSize bytes from MinEEPAddress.
                     int numPacketsToReceive = CurrentBootloader.EEPSize / CurrentBootloader.Blocksize;
-                    ClosedEEPROMBlocks = BannerBus_ReadEEPROMBlocks(commsIfc, commPort, baudRate, paritySel, Convert.ToUInt16(CurrentBootloader.MinEEPAddress / CurrentBootloader.Blocksize), Convert.ToUInt16((CurrentBootloader.MinEEPAddress + CurrentBootloader.EEPSize) / CurrentBootloader.Blocksize));
+                    eepromBlocks = BannerBus_ReadEEPROMBlocks(commsIfc, commPort, baudRate, paritySel, Convert.ToUInt16(CurrentBootloader.MinEEPAddress / CurrentBootloader.Blocksize), Convert.ToUInt16((CurrentBootloader.MinEEPAddress + CurrentBootloader.EEPSize) / CurrentBootloader.Blocksize));
 
-                    if (ClosedEEPROMBlocks != null && ClosedEEPROMBlocks.Count == numPacketsToReceive)
+                    if (eepromBlocks != null && eepromBlocks.Count == numPacketsToReceive)
                     {
-                        foreach (List<byte> Block in ClosedEEPROMBlocks)
+                        foreach (List<byte> Block in eepromBlocks)
                         {
-                            hexfile.AddRange(Block);
+                            eeprom.AddRange(Block);
                             rtn = true;
                         }
                     }
@@ -542,9 +542,9 @@ namespace BellaNiaTel
             {
                 bool retVal = false;
 
-                List<List<byte>> ClosedHEXBlocks = new List<List<byte>>();
+                List<List<byte>> hexBlocks = new List<List<byte>>();
                 int sizeToWrite = GetNumPacketsWriteHexFileSize(buffer.Count);
-                BannerBus_BreakupBinaryFile(buffer, sizeToWrite, ref ClosedHEXBlocks);
+                BannerBus_BreakupBinaryFile(buffer, sizeToWrite, ref hexBlocks);
 
                 if (autoBoot == true)
                 {
@@ -559,26 +559,26 @@ namespace BellaNiaTel
 
                 if (retVal == true) {
 
-                    rtn = BannerBus_UniversalWrite(commsIfc, commPort, baudRate, paritySel, ClosedHEXBlocks, ExtendedBannerBus.Commands.CMD_WRITE_FIRMWARE_BLOCK, Convert.ToUInt16(CurrentBootloader.MinFWAddress / CurrentBootloader.Blocksize));
+                    rtn = BannerBus_UniversalWrite(commsIfc, commPort, baudRate, paritySel, hexBlocks, ExtendedBannerBus.Commands.CMD_WRITE_FIRMWARE_BLOCK, Convert.ToUInt16(CurrentBootloader.MinFWAddress / CurrentBootloader.Blocksize));
 
                     //Verify the writing worked
                     if (rtn == true)
                     {
                         bootLoadVM.UpdateBtLoadProgBarLabel("Reading...");
-                        //Then read the HEX file from the spDevice
+                        //Then read the HEX file from the device
                         List<List<byte>> VerifyHexPackets = BannerBus_UniversalRead(commsIfc, commPort, baudRate, paritySel, (ushort)(CurrentBootloader.MinFWAddress / CurrentBootloader.Blocksize), 
-                            (ushort)(CurrentBootloader.MinFWAddress / CurrentBootloader.Blocksize + ClosedHEXBlocks.Count), ExtendedBannerBus.Commands.CMD_READ_FIRMWARE_BLOCK);
+                            (ushort)(CurrentBootloader.MinFWAddress / CurrentBootloader.Blocksize + hexBlocks.Count), ExtendedBannerBus.Commands.CMD_READ_FIRMWARE_BLOCK);
                         // Too few read-back blocks fails the write, which also keeps the byte
                         // comparison below inside range.
-                        if (VerifyHexPackets == null || VerifyHexPackets.Count < ClosedHEXBlocks.Count)
+                        if (VerifyHexPackets == null || VerifyHexPackets.Count < hexBlocks.Count)
                         {
                             rtn = false;
                         }
-                        for (var ct1 = 0; rtn && ct1 < ClosedHEXBlocks.Count; ct1++)
+                        for (var ct1 = 0; rtn && ct1 < hexBlocks.Count; ct1++)
                         {
-                            for (var ct2 = 0; ct2 < ClosedHEXBlocks[ct1].Count; ct2++)
+                            for (var ct2 = 0; ct2 < hexBlocks[ct1].Count; ct2++)
                             {
-                                if (ClosedHEXBlocks[ct1][ct2] != VerifyHexPackets[ct1][ct2])
+                                if (hexBlocks[ct1][ct2] != VerifyHexPackets[ct1][ct2])
                                 {
                                     rtn = false;
                                     break;
@@ -623,9 +623,9 @@ namespace BellaNiaTel
             {
                 bool retVal = false;
 
-                List<List<byte>> ClosedEEPROMBlocks = new List<List<byte>>();
+                List<List<byte>> eepromBlocks = new List<List<byte>>();
                 int sizeToWrite = GetNumPacketsWriteEEPROMFileSize(buffer.Count);
-                BannerBus_BreakupBinaryFile(buffer, sizeToWrite, ref ClosedEEPROMBlocks);
+                BannerBus_BreakupBinaryFile(buffer, sizeToWrite, ref eepromBlocks);
                 if (autoBoot == true)
                 {
                     retVal = theViewModel.gregBus.ResetDevice();
@@ -639,23 +639,23 @@ namespace BellaNiaTel
 
                 if (retVal == true)
                 {
-                    rtn = BannerBus_UniversalWrite(commsIfc, commPort, baudRate, paritySel, ClosedEEPROMBlocks, ExtendedBannerBus.Commands.CMD_WRITE_EEPROM, Convert.ToUInt16(CurrentBootloader.MinEEPAddress / CurrentBootloader.Blocksize));
+                    rtn = BannerBus_UniversalWrite(commsIfc, commPort, baudRate, paritySel, eepromBlocks, ExtendedBannerBus.Commands.CMD_WRITE_EEPROM, Convert.ToUInt16(CurrentBootloader.MinEEPAddress / CurrentBootloader.Blocksize));
 
                     //Verify the writing worked
                     if (rtn == true)
                     {
 
-                        List<List<byte>> VerifyHexPackets = new List<List<byte>>();
+                        List<List<byte>> VerifyEEPROMPackets = new List<List<byte>>();
                         // Reads back the blocks written, from the first configuration block.
-                        ushort numPacketsToReceive = (ushort)ClosedEEPROMBlocks.Count;
-                        VerifyHexPackets = BannerBus_ReadEEPROMBlocks(commsIfc, commPort, baudRate, paritySel, Convert.ToUInt16(CurrentBootloader.MinEEPAddress / CurrentBootloader.Blocksize), Convert.ToUInt16(CurrentBootloader.MinEEPAddress / CurrentBootloader.Blocksize + numPacketsToReceive));
-                        if (VerifyHexPackets != null && VerifyHexPackets.Count == numPacketsToReceive)
+                        ushort numPacketsToReceive = (ushort)eepromBlocks.Count;
+                        VerifyEEPROMPackets = BannerBus_ReadEEPROMBlocks(commsIfc, commPort, baudRate, paritySel, Convert.ToUInt16(CurrentBootloader.MinEEPAddress / CurrentBootloader.Blocksize), Convert.ToUInt16(CurrentBootloader.MinEEPAddress / CurrentBootloader.Blocksize + numPacketsToReceive));
+                        if (VerifyEEPROMPackets != null && VerifyEEPROMPackets.Count == numPacketsToReceive)
                         {
-                            for (var ct1 = 0; ct1 < ClosedEEPROMBlocks.Count; ct1++)
+                            for (var ct1 = 0; ct1 < eepromBlocks.Count; ct1++)
                             {
-                                for (var ct2 = 0; ct2 < ClosedEEPROMBlocks[ct1].Count; ct2++)
+                                for (var ct2 = 0; ct2 < eepromBlocks[ct1].Count; ct2++)
                                 {
-                                    if (ClosedEEPROMBlocks[ct1][ct2] != VerifyHexPackets[ct1][ct2])
+                                    if (eepromBlocks[ct1][ct2] != VerifyEEPROMPackets[ct1][ct2])
                                     {
                                         rtn = false;
                                         break;

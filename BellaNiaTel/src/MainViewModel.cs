@@ -2834,10 +2834,10 @@ namespace BellaNiaTel
                     // Values must fit a signed 16-bit number (-32768 to 32767). The first byte
                     // added is the high byte, so 300 goes out as 0x01, 0x2C.
                     var val = Int16.Parse(curItem.Val);
-                    var lowBits = (byte)((val & 0xFF00) >> 8);
-                    var highBits = (byte)((val & 0x00FF));
-                    dataToWrite.Add(lowBits);
-                    dataToWrite.Add(highBits);
+                    var highByte = (byte)((val & 0xFF00) >> 8);
+                    var lowByte = (byte)(val & 0x00FF);
+                    dataToWrite.Add(highByte);
+                    dataToWrite.Add(lowByte);
                 }
 
                 await Task.Run(() =>
@@ -2924,10 +2924,10 @@ namespace BellaNiaTel
                         if (curItem.NumRegs == 1)
                         {
                             var val = Int16.Parse(curItem.Val);
-                            var lowBits = (byte)((val & 0xFF00) >> 8);
-                            var highBits = (byte)((val & 0x00FF));
-                            dataToWrite.Add(lowBits);
-                            dataToWrite.Add(highBits);
+                            var highByte = (byte)((val & 0xFF00) >> 8);
+                            var lowByte = (byte)(val & 0x00FF);
+                            dataToWrite.Add(highByte);
+                            dataToWrite.Add(lowByte);
                         }
                         else if(curItem.NumRegs == 2)
                         {
