@@ -209,7 +209,7 @@ namespace BellaNiaTel
 
             // Each reply carries the 2-byte block number followed by one block, e.g. 32-byte
             // blocks give 34 bytes.
-            int expectedPayloadBytes = Convert.ToUInt16(CurrentBootloader.Blocksize + 2);
+            int expectedPayloadBytes = CurrentBootloader.Blocksize + 2;
 
             ushort currentBlock = startblock;
             // The do-while always reads startblock, even when endblock is 0 or not above

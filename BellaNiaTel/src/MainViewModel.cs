@@ -838,13 +838,12 @@ namespace BellaNiaTel
                 // SerialPortList must exist before this call.
                 RefreshPortsCMDImpl();
             
-                var tmpList = new ObservableCollection<string>
+                BaudRateList = new ObservableCollection<string>
                 {
                     "9600",
                     "19200",
                     "38400"
                 };
-                BaudRateList = tmpList;
                 BaudRate = "19200";
                 PollOnceVis = false;
                 DispFormatStrs = new List<string> { "F0", "F1", "F2", "F3", "F4", "F5" };
@@ -1151,7 +1150,7 @@ namespace BellaNiaTel
                                 var curItem = new DevDataItem();
                                 curItem.ID = dataItem.Id;
                                 curItem.Name = dataItem.Name;
-                                curItem.Description = dataItem.Description == null ? "" : dataItem.Description.ToString();
+                                curItem.Description = dataItem.Description == null ? "" : dataItem.Description;
                                 curItem.ModbusAddr = dataItem.ModbusAddr;
                                 curItem.AccessRights = dataItem.AccessRights;
                                 curItem.AccessLevel = dataItem.Accesslevel;
@@ -1164,7 +1163,7 @@ namespace BellaNiaTel
                                 curItem.ScaleFactor = dataItem.Scale;
                                 curItem.BitLen = dataItem.Bitlength == null ? 0 : (int)dataItem.Bitlength;
                                 curItem.BitPos = dataItem.Bitposition == null ? -1 : (int)dataItem.Bitposition;
-                                curItem.DispFormat = dataItem.Format == null ? "" : dataItem.Format.ToString();
+                                curItem.DispFormat = dataItem.Format == null ? "" : dataItem.Format;
                                 curItem.Units = dataItem.Units == null ? "" : dataItem.Units;
                                 curItem.NumRegs = dataItem.Numregs;
                                 //Handle DataTypeRef(s)
@@ -1624,7 +1623,7 @@ namespace BellaNiaTel
                             newDispRow.GroupName = grpName;
                             newDispRow.NumRegs = curItem.NumRegs;
                             curModbusReg = (int)(curItem.ModbusAddr);
-                            newDispRow.ModBusAddr = (curModbusReg).ToString();
+                            newDispRow.ModBusAddr = curModbusReg.ToString();
                             var numRegs = newDispRow.NumRegs;
                             newDispRow.AccessRights = curItem.AccessRights;
                             // Any access string containing "ro" makes the row read-only.
@@ -1869,11 +1868,11 @@ namespace BellaNiaTel
         private string FindDataTypeFromCond(DevDataItem curItem)
         {
             string retVal = "NotFound";
-            foreach (var DTypes in curItem.DataTypes)
+            foreach (var dataTypeRef in curItem.DataTypes)
             {
-                if (CompareCond(DTypes.Cond))
+                if (CompareCond(dataTypeRef.Cond))
                 {
-                    retVal = DTypes.ID;
+                    retVal = dataTypeRef.ID;
                     break;
                 }
             }
@@ -2064,7 +2063,7 @@ namespace BellaNiaTel
                 foreach (var singleVal in curType.Singlevalues)
                 {
                     var curSingleValue = new SingleValue();
-                    curSingleValue.Val = singleVal.Val.ToString(); ;
+                    curSingleValue.Val = singleVal.Val.ToString();
                     curSingleValue.Name = singleVal.Text;
                     curSingleValue.Display = true;
                     newDataType.SingleValues.Add(curSingleValue);
@@ -2119,7 +2118,7 @@ namespace BellaNiaTel
                     curItem.NumRegs = devHeaderItem.Numregs;
                     var val = devHeaderItem.ModbusAddr;
                     curModbusReg = val;
-                    curItem.ModBusAddr = (val).ToString();
+                    curItem.ModBusAddr = val.ToString();
                     var numRegs = devHeaderItem.Numregs;
                     curItem.AccessRights = devHeaderItem.AccessRights;
                     curItem.DispFormat = devHeaderItem.Format == null ? "" : devHeaderItem.Format;
@@ -2598,7 +2597,7 @@ namespace BellaNiaTel
             // Captures the UI dispatcher, so this must run on the UI thread. The update check runs
             // on a pool thread.
             _uiDispatcher = Dispatcher.GetForCurrentThread();
-            IsUpdateReady = await Task<bool>.Run(() =>
+            IsUpdateReady = await Task.Run(() =>
             {
                 return CheckForUpdates();
             }
