@@ -370,7 +370,6 @@ namespace BellaNiaTel
 
                     //Then read the required blocks for the Version Number and Part Number
                     List<List<byte>> eepromBlocks = BannerBus_ReadEEPROMBlocks(commsIfc, commPort, baudRate, paritySel, Convert.ToUInt16(block) );
-                    List<byte> foundBytes = new List<byte>();
 
                     if (eepromBlocks != null && eepromBlocks.Count >= 1 && eepromBlocks[0].Count == blockSize)
                     {
@@ -559,15 +558,16 @@ namespace BellaNiaTel
 
                 if (retVal == true) {
 
-                    rtn = BannerBus_UniversalWrite(commsIfc, commPort, baudRate, paritySel, hexBlocks, ExtendedBannerBus.Commands.CMD_WRITE_FIRMWARE_BLOCK, Convert.ToUInt16(CurrentBootloader.MinFWAddress / CurrentBootloader.Blocksize));
+                    ushort firstBlock = Convert.ToUInt16(CurrentBootloader.MinFWAddress / CurrentBootloader.Blocksize);
+                    rtn = BannerBus_UniversalWrite(commsIfc, commPort, baudRate, paritySel, hexBlocks, ExtendedBannerBus.Commands.CMD_WRITE_FIRMWARE_BLOCK, firstBlock);
 
                     //Verify the writing worked
                     if (rtn == true)
                     {
                         bootLoadVM.UpdateBtLoadProgBarLabel("Reading...");
                         //Then read the HEX file from the device
-                        List<List<byte>> VerifyHexPackets = BannerBus_UniversalRead(commsIfc, commPort, baudRate, paritySel, (ushort)(CurrentBootloader.MinFWAddress / CurrentBootloader.Blocksize), 
-                            (ushort)(CurrentBootloader.MinFWAddress / CurrentBootloader.Blocksize + hexBlocks.Count), ExtendedBannerBus.Commands.CMD_READ_FIRMWARE_BLOCK);
+                        List<List<byte>> VerifyHexPackets = BannerBus_UniversalRead(commsIfc, commPort, baudRate, paritySel, firstBlock, 
+                            (ushort)(firstBlock + hexBlocks.Count), ExtendedBannerBus.Commands.CMD_READ_FIRMWARE_BLOCK);
                         // Too few read-back blocks fails the write, which also keeps the byte
                         // comparison below inside range.
                         if (VerifyHexPackets == null || VerifyHexPackets.Count < hexBlocks.Count)
@@ -639,7 +639,8 @@ namespace BellaNiaTel
 
                 if (retVal == true)
                 {
-                    rtn = BannerBus_UniversalWrite(commsIfc, commPort, baudRate, paritySel, eepromBlocks, ExtendedBannerBus.Commands.CMD_WRITE_EEPROM, Convert.ToUInt16(CurrentBootloader.MinEEPAddress / CurrentBootloader.Blocksize));
+                    ushort firstBlock = Convert.ToUInt16(CurrentBootloader.MinEEPAddress / CurrentBootloader.Blocksize);
+                    rtn = BannerBus_UniversalWrite(commsIfc, commPort, baudRate, paritySel, eepromBlocks, ExtendedBannerBus.Commands.CMD_WRITE_EEPROM, firstBlock);
 
                     //Verify the writing worked
                     if (rtn == true)
@@ -648,7 +649,7 @@ namespace BellaNiaTel
                         List<List<byte>> VerifyEEPROMPackets = new List<List<byte>>();
                         // Reads back the blocks written, from the first configuration block.
                         ushort numPacketsToReceive = (ushort)eepromBlocks.Count;
-                        VerifyEEPROMPackets = BannerBus_ReadEEPROMBlocks(commsIfc, commPort, baudRate, paritySel, Convert.ToUInt16(CurrentBootloader.MinEEPAddress / CurrentBootloader.Blocksize), Convert.ToUInt16(CurrentBootloader.MinEEPAddress / CurrentBootloader.Blocksize + numPacketsToReceive));
+                        VerifyEEPROMPackets = BannerBus_ReadEEPROMBlocks(commsIfc, commPort, baudRate, paritySel, firstBlock, Convert.ToUInt16(firstBlock + numPacketsToReceive));
                         if (VerifyEEPROMPackets != null && VerifyEEPROMPackets.Count == numPacketsToReceive)
                         {
                             for (var ct1 = 0; ct1 < eepromBlocks.Count; ct1++)
